@@ -1,0 +1,27 @@
+using System.Linq;
+using System.Web.Http;
+using System.Web.Http.Description;
+using Swashbuckle.Swagger;
+
+namespace act.web.api.Attributes
+{
+    /// <summary>
+    /// Keeps operation ids distinct where a controller has several actions on one verb, by appending
+    /// the operation's parameter names to its id.
+    /// </summary>
+    public class MultipleOperationsWithSameVerbFilter : IOperationFilter
+    {
+        public void Apply(Operation operation, ApiDescription apiDescription)
+        {
+            var action = apiDescription.ActionDescriptor;
+            var sameVerb = action.Configuration.Services.GetApiExplorer().ApiDescriptions.Count(d =>
+                d.ActionDescriptor.ControllerDescriptor.ControllerType == action.ControllerDescriptor.ControllerType
+                && d.HttpMethod == apiDescription.HttpMethod);
+
+            if (sameVerb > 1 && operation.parameters != null)
+            {
+                operation.operationId += string.Concat(operation.parameters.Select(p => "_" + p.name));
+            }
+        }
+    }
+}

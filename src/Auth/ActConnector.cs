@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using act.web.api.Models;
+using Act.Framework;
+using Act.SDK.Mapping;
+using log4net;
+
+namespace act.web.api.Auth
+{
+    /// <summary>
+    /// Logs users on to the framework and holds each logged-on instance by its session id.
+    /// </summary>
+    public class ActConnector : IActInstanceProvider, IActAuthenticator
+    {
+        #region Ctor
+
+        public ActConnector(INeededMapProvider neededMapProvider, ILog log)
+        {
+            this.log = log;
+        }
+
+        #endregion
+
+        #region Variables
+
+        private readonly ILog log;
+
+        private readonly ConcurrentDictionary<Guid, Tuple<string, ActFramework>> sessions = new ConcurrentDictionary<Guid, Tuple<string, ActFramework>>();
+
+        #endregion
+
+        #region Methods
+
+        public TokenClaims Logon(string userName, string password, string database)
+        {
+            var framework = new ActFramework();
+
+            try
+            {
+                framework.LogOn(userName, password, database);
+            }
+            catch (Exception e)
+            {
+                log.Warn($"Logon of '{userName}' to '{database}' refused: {e.Message}");
+                throw;
+            }
+
+            var claims = new TokenClaims { Database = database, UserName = userName, SessionId = Guid.NewGuid() };
+            sessions[claims.SessionId] = Tuple.Create(database, framework);
+            log.Info($"'{userName}' logged on to '{database}'");
+
+            return claims;
+        }
+
+        public ActFramework GetInstance(TokenClaims claims)
+        {
+            return sessions.TryGetValue(claims.SessionId, out var session) && session.Item1 == claims.Database ? session.Item2 : null;
+        }
+
+        public int Refresh(string database)
+        {
+            var dropped = 0;
+
+            foreach (var session in sessions.Where(s => s.Value.Item1 == database))
+            {
+                if (sessions.TryRemove(session.Key, out var removed))
+                {
+                    removed.Item2.LogOff();
+                    dropped++;
+                }
+            }
+
+            log.Info($"Cache of '{database}' refreshed: {dropped} sessions dropped");
+            return dropped;
+        }
+
+        #endregion
+    }
+}

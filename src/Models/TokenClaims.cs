@@ -1,0 +1,17 @@
+using System;
+
+namespace act.web.api.Models
+{
+    /// <summary>The claims of a bearer token.</summary>
+    public class TokenClaims
+    {
+        public string Database { get; set; }
+
+        public string UserName { get; set; }
+
+        public Guid SessionId { get; set; }
+
+        /// <summary>Seconds since 1970-01-01 UTC.</summary>
+        public long IssuedAt { get; set; }
+    }
+}

@@ -1,0 +1,70 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Http.Controllers;
+using System.Web.Http.Filters;
+using act.web.api.Auth;
+using act.web.http.Services;
+using log4net;
+
+namespace act.web.api.Security
+{
+    /// <summary>
+    /// The global filter: before any action the caller is authenticated (else 401), its session's
+    /// framework instance is put into the request's properties, and the rate limit is asked (else 429).
+    /// </summary>
+    public class SecureMessageAttribute : ActionFilterAttribute
+    {
+        #region Ctor
+
+        public SecureMessageAttribute(IJsonWebTokenParser parser, IActInstanceProvider provider, IActAuthenticator authenticator, IRateLimitService rateLimit, ILog log)
+        {
+            this.parser = parser;
+            this.provider = provider;
+            this.authenticator = authenticator;
+            this.rateLimit = rateLimit;
+            this.log = log;
+        }
+
+        #endregion
+
+        #region Variables
+
+        /// <summary>The request property that holds the caller's ActFramework instance.</summary>
+        public const string ActFrameworkProperty = "ActFramework";
+
+        private readonly IJsonWebTokenParser parser;
+        private readonly IActInstanceProvider provider;
+        private readonly IActAuthenticator authenticator;
+        private readonly IRateLimitService rateLimit;
+        private readonly ILog log;
+
+        #endregion
+
+        #region Methods
+
+        public override async Task OnActionExecutingAsync(HttpActionContext actionContext, CancellationToken cancellationToken)
+        {
+            var request = actionContext.Request;
+            var claims = ActAuthentication.Authenticate(request, parser, provider, authenticator);
+
+            if (claims == null)
+            {
+                actionContext.Response = request.CreateResponse(HttpStatusCode.Unauthorized);
+                return;
+            }
+
+            request.Properties[ActFrameworkProperty] = provider.GetInstance(claims);
+
+            if (!await rateLimit.IsAllowedAsync(claims.Database, claims.UserName))
+            {
+                log.Info($"Rate limit reached for '{claims.UserName}' of '{claims.Database}'");
+                actionContext.Response = request.CreateResponse((HttpStatusCode)429);
+            }
+        }
+
+        #endregion
+    }
+}
