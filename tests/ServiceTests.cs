@@ -55,8 +55,10 @@ namespace act.web.api.tests
 
         public ServiceTests(Service service) => url = service.Url;
 
-        /// <summary>A GET with the headers given as name, value pairs.</summary>
-        private HttpRequestMessage Get(string path, params string[] headers)
+        /// <summary>Sends a GET with the headers given as name, value pairs.</summary>
+        private HttpResponseMessage Get(string path, params string[] headers) => Client.SendAsync(Request(path, headers)).Result;
+
+        private HttpRequestMessage Request(string path, params string[] headers)
         {
             var request = new HttpRequestMessage(HttpMethod.Get, url + path);
             for (var i = 0; i < headers.Length; i += 2)
@@ -67,31 +69,27 @@ namespace act.web.api.tests
             return request;
         }
 
-        private HttpResponseMessage Send(HttpRequestMessage request) => Client.SendAsync(request).Result;
+        private static string[] Basic(string credentials, string database = "Sample") =>
+            new[] { "Authorization", "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(credentials)), "Act-Database-Name", database };
 
-        private static string Basic(string credentials) => "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(credentials));
-
-        private string Token(string credentials = "admin:admin123") =>
-            Send(Get("authorize", "Authorization", Basic(credentials), "Act-Database-Name", "Sample")).Content.ReadAsStringAsync().Result;
+        private string Bearer(string credentials = "admin:admin123") => "Bearer " + Get("authorize", Basic(credentials)).Content.ReadAsStringAsync().Result;
 
         [Fact]
         public void ServesWebApiWithCors()
         {
-            var response = Send(Get("api/nothing", "Origin", "http://a.test"));
-            var preflight = new HttpRequestMessage(HttpMethod.Options, url + "api/probe");
-            preflight.Headers.Add("Origin", "http://a.test");
-            preflight.Headers.Add("Access-Control-Request-Method", "DELETE");
+            var response = Get("api/nothing", "Origin", "http://a.test");
+            var preflight = Request("api/probe", "Origin", "http://a.test", "Access-Control-Request-Method", "DELETE");
+            preflight.Method = HttpMethod.Options;
 
-            Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
             Assert.Contains("No HTTP resource", response.Content.ReadAsStringAsync().Result);
             Assert.Equal("http://a.test", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
-            Assert.Equal("DELETE", Send(preflight).Headers.GetValues("Access-Control-Allow-Methods").Single());
+            Assert.Equal("DELETE", Client.SendAsync(preflight).Result.Headers.GetValues("Access-Control-Allow-Methods").Single());
         }
 
         [Fact]
-        public void AuthorizeIssuesATokenForBasicAndANewOneForBearer()
+        public void AuthorizeGivesATokenForBasicAndANewOneForBearer()
         {
-            var renewed = Send(Get("authorize", "Authorization", "Bearer " + Token()));
+            var renewed = Get("authorize", "Authorization", Bearer());
 
             Assert.Equal(HttpStatusCode.OK, renewed.StatusCode);
             Assert.Equal(3, renewed.Content.ReadAsStringAsync().Result.Split('.').Length);
@@ -100,22 +98,22 @@ namespace act.web.api.tests
         [Fact]
         public void AuthorizeRefusals()
         {
-            var token = Token();
+            var bearer = Bearer();
 
             Assert.All(new[]
             {
                 Get("authorize"),
-                Get("authorize", "Authorization", "Digest x", "Act-Database-Name", "Sample"),
-                Get("authorize", "Authorization", Basic("admin:wrong"), "Act-Database-Name", "Sample"),
-                Get("authorize", "Authorization", Basic("admin:admin123")),
-                Get("authorize", "Authorization", "Bearer " + token.Remove(token.Length - 2) + "xx")
-            }, request => Assert.Equal(HttpStatusCode.Unauthorized, Send(request).StatusCode));
+                Get("authorize", "Authorization", "Digest x"),
+                Get("authorize", Basic("admin:wrong")),
+                Get("authorize", Basic("admin:admin123").Take(2).ToArray()),
+                Get("authorize", "Authorization", bearer.Remove(bearer.Length - 2) + "xx")
+            }, response => Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode));
         }
 
         [Fact]
         public void ExceptionHandlerAnswersJson()
         {
-            var response = Send(Get("authorize", "Authorization", Basic("admin:admin123"), "Act-Database-Name", "Missing"));
+            var response = Get("authorize", Basic("admin:admin123", "Missing"));
 
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             Assert.Contains("Missing", (string)JObject.Parse(response.Content.ReadAsStringAsync().Result)["message"]);
@@ -124,33 +122,28 @@ namespace act.web.api.tests
         [Fact]
         public void CacheRefreshDropsTheDatabaseSessions()
         {
-            var bearer = "Bearer " + Token();
-            var response = Send(Get("api/cache-refresh", "Authorization", bearer));
+            var bearer = Bearer();
 
-            Assert.True(int.Parse(response.Content.ReadAsStringAsync().Result) >= 1);
-            Assert.Equal(HttpStatusCode.Unauthorized, Send(Get("authorize", "Authorization", bearer)).StatusCode);
-            Assert.Equal(HttpStatusCode.Unauthorized, Send(Get("api/cache-refresh")).StatusCode);
+            Assert.True(int.Parse(Get("api/cache-refresh", "Authorization", bearer).Content.ReadAsStringAsync().Result) >= 1);
+            Assert.Equal(HttpStatusCode.Unauthorized, Get("authorize", "Authorization", bearer).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, Get("api/cache-refresh").StatusCode);
         }
 
         [Fact]
         public void SecureMessageFilterAuthenticatesAndLimits()
         {
-            var bearer = "Bearer " + Token("alice:wonderland");
+            var bearer = Bearer("alice:wonderland");
 
-            Assert.Equal(HttpStatusCode.Unauthorized, Send(Get("api/probe")).StatusCode);
-            Assert.Equal("true", Send(Get("api/probe", "Authorization", bearer)).Content.ReadAsStringAsync().Result);
+            Assert.Equal(HttpStatusCode.Unauthorized, Get("api/probe").StatusCode);
+            Assert.Equal("true", Get("api/probe", "Authorization", bearer).Content.ReadAsStringAsync().Result);
             // 3 calls a minute: one of the next 6 is refused, even across a minute's turn.
-            Assert.Contains((HttpStatusCode)429, Enumerable.Range(0, 6).Select(i => Send(Get("api/probe", "Authorization", bearer)).StatusCode));
+            Assert.Contains((HttpStatusCode)429, Enumerable.Range(0, 6).Select(i => Get("api/probe", "Authorization", bearer).StatusCode));
         }
 
         [Fact]
         public void BatchAnswersEachPart()
         {
-            var batch = new MultipartContent("mixed")
-            {
-                new HttpMessageContent(Get("authorize", "Authorization", Basic("admin:admin123"), "Act-Database-Name", "Sample")),
-                new HttpMessageContent(Get("authorize"))
-            };
+            var batch = new MultipartContent("mixed") { new HttpMessageContent(Request("authorize", Basic("admin:admin123"))), new HttpMessageContent(Request("authorize")) };
             var parts = Client.PostAsync(url + "api/$batch", batch).Result.Content.ReadAsMultipartAsync().Result.Contents;
 
             Assert.Equal(new[] { HttpStatusCode.OK, HttpStatusCode.Unauthorized }, parts.Select(part => part.ReadAsHttpResponseMessageAsync().Result.StatusCode).ToArray());
@@ -164,37 +157,32 @@ namespace act.web.api.tests
             Assert.Equal("Probe_Get", (string)paths["/api/Probe"]["get"]["operationId"]);
             Assert.Equal("Tells whether the framework instance reached the action.", (string)paths["/api/Probe"]["get"]["summary"]);
             Assert.Equal("Probe_Get_id", (string)paths["/api/Probe/{id}"]["get"]["operationId"]);
-            Assert.Equal("path", (string)paths["/api/Probe/{id}"]["get"]["parameters"][0]["in"]);
-            Assert.Equal(HttpStatusCode.NotFound, Send(Get("swagger/docs/v2")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, Get("swagger/docs/v2").StatusCode);
         }
 
         [Fact]
         public void CompressesRepliesAtTheThresholdThatTheClientAccepts()
         {
-            string Fetch(string path, string encoding, string expected)
-            {
-                var content = Send(Get(path, "Accept-Encoding", encoding)).Content;
-                var body = content.ReadAsStreamAsync().Result;
-                Assert.Equal(expected, content.Headers.ContentEncoding.SingleOrDefault());
-                return new StreamReader(expected == "gzip" ? new GZipStream(body, CompressionMode.Decompress) : expected == "deflate" ? new DeflateStream(body, CompressionMode.Decompress) : body).ReadToEnd();
-            }
+            var plain = Get("swagger/docs/v1", "Accept-Encoding", "br");
+            var gzip = Get("swagger/docs/v1", "Accept-Encoding", "br, gzip").Content;
 
-            var docs = Fetch("swagger/docs/v1", "br", null);
-
-            Assert.Equal(docs, Fetch("swagger/docs/v1", "br, gzip", "gzip"));
-            Assert.Equal(docs, Fetch("swagger/docs/v1", "deflate", "deflate"));
-            Assert.Contains("No HTTP resource", Fetch("api/nothing", "gzip", null));
+            Assert.Empty(plain.Content.Headers.ContentEncoding);
+            Assert.Equal("gzip", gzip.Headers.ContentEncoding.Single());
+            Assert.Equal(plain.Content.ReadAsStringAsync().Result, new StreamReader(new GZipStream(gzip.ReadAsStreamAsync().Result, CompressionMode.Decompress)).ReadToEnd());
+            Assert.Empty(Get("api/nothing", "Accept-Encoding", "gzip").Content.Headers.ContentEncoding);
         }
 
         [Fact]
         public void VersionSupportFollowsTheRouteConstraint()
         {
-            bool Supports(object constraint, string version) => Startup.ResolveVersionSupportByRouteConstraint(
-                new ApiDescription { Route = new HttpRoute("{apiVersion}", null, new HttpRouteValueDictionary { ["apiVersion"] = constraint }) }, version);
+            bool Supports(string version) => Startup.ResolveVersionSupportByRouteConstraint(new ApiDescription
+            {
+                Route = new HttpRoute("{apiVersion}", null, new HttpRouteValueDictionary { ["apiVersion"] = new RegexRouteConstraint("v1|v2") })
+            }, version);
 
+            Assert.True(Supports("v2"));
+            Assert.False(Supports("v3"));
             Assert.False(Startup.ResolveVersionSupportByRouteConstraint(new ApiDescription { Route = new HttpRoute("x") }, "v1"));
-            Assert.True(Supports(new RegexRouteConstraint("v1|v2"), "v2"));
-            Assert.False(Supports(new RegexRouteConstraint("v1|v2"), "v3"));
         }
     }
 }

@@ -8,6 +8,21 @@ using log4net;
 
 namespace act.web.api.Auth
 {
+    public interface IActAuthenticator
+    {
+        /// <summary>Logs on in a new session; the framework's exception passes on when it refuses.</summary>
+        TokenClaims Logon(string userName, string password, string database);
+    }
+
+    public interface IActInstanceProvider
+    {
+        /// <summary>The framework instance of the claims' session, or null once it is gone.</summary>
+        ActFramework GetInstance(TokenClaims claims);
+
+        /// <summary>Drops and logs off every session held for the database, and returns how many.</summary>
+        int Refresh(string database);
+    }
+
     /// <summary>
     /// Logs users on to the framework and holds each logged-on instance by its session id.
     /// </summary>

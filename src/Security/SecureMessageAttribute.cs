@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Web.Http.Controllers;
 using System.Web.Http.Filters;
 using act.web.api.Auth;
+using act.web.api.Internal.Handlers;
 using act.web.http.Services;
 using log4net;
 
@@ -48,7 +49,7 @@ namespace act.web.api.Security
         public override async Task OnActionExecutingAsync(HttpActionContext actionContext, CancellationToken cancellationToken)
         {
             var request = actionContext.Request;
-            var claims = ActAuthentication.Authenticate(request, parser, provider, authenticator);
+            var claims = AuthMessageHandler.Authenticate(request, parser, provider, authenticator);
 
             if (claims == null)
             {

@@ -21,7 +21,7 @@ namespace Microsoft.Owin
         public HttpListenerRequest Request;
         public HttpListenerResponse Response;
 
-        /// <summary>The path of the served URL that the request came under, such as /act.web.api.</summary>
+        /// <summary>The served URL's path that the request came under, such as /act.web.api.</summary>
         public string PathBase;
     }
 }
@@ -87,7 +87,7 @@ namespace Owin
                     }
                 }
 
-                request.SetRequestContext(new HttpRequestContext { Configuration = server.Configuration, VirtualPathRoot = context.PathBase, IsLocal = context.Request.IsLocal });
+                request.SetRequestContext(new HttpRequestContext { Configuration = server.Configuration, VirtualPathRoot = context.PathBase });
 
                 using (var response = await invoker.SendAsync(request, CancellationToken.None))
                 {
@@ -127,43 +127,35 @@ namespace Microsoft.Owin.Hosting
             var listener = new HttpListener();
             options.Urls.ForEach(url => listener.Prefixes.Add(url.TrimEnd('/') + "/"));
             listener.Start();
-            Listen(listener, app, options.Urls.Select(url => new Uri(url).AbsolutePath.TrimEnd('/')).ToList());
+            var paths = options.Urls.Select(url => new Uri(url).AbsolutePath.TrimEnd('/')).ToList();
+            Task.Run(() => Listen(listener, app, paths));
 
             return listener;
         }
 
-        private static async void Listen(HttpListener listener, AppBuilder app, List<string> paths)
+        private static async Task Listen(HttpListener listener, AppBuilder app, List<string> paths)
         {
             while (listener.IsListening)
             {
-                HttpListenerContext listenerContext;
-                try
+                var listenerContext = await listener.GetContextAsync().ContinueWith(task => task.IsFaulted ? null : task.Result);
+                if (listenerContext == null)
                 {
-                    listenerContext = await listener.GetContextAsync();
-                }
-                catch (Exception) when (!listener.IsListening)
-                {
-                    return;
+                    continue;
                 }
 
                 var path = listenerContext.Request.Url.AbsolutePath;
-                var context = new OwinContext { Request = listenerContext.Request, Response = listenerContext.Response, PathBase = paths.FirstOrDefault(p => path.StartsWith(p, StringComparison.OrdinalIgnoreCase)) };
-                Serve(app, context);
-            }
-        }
+                var context = new OwinContext { Request = listenerContext.Request, Response = listenerContext.Response, PathBase = paths.First(p => path.StartsWith(p, StringComparison.OrdinalIgnoreCase)) };
 
-        private static async void Serve(AppBuilder app, OwinContext context)
-        {
-            try
-            {
-                await app.Invoke(context, 0);
-            }
-            catch (Exception)
-            {
-                context.Response.StatusCode = 500;
-            }
+                _ = app.Invoke(context, 0).ContinueWith(task =>
+                {
+                    if (task.IsFaulted)
+                    {
+                        context.Response.StatusCode = 500;
+                    }
 
-            context.Response.Close();
+                    context.Response.Close();
+                });
+            }
         }
 
         private class AppBuilder : IAppBuilder

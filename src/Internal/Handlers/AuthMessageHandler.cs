@@ -1,10 +1,12 @@
+using System;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using act.web.api.Auth;
 using act.web.api.Models;
-using act.web.api.Security;
 using log4net;
 
 namespace act.web.api.Internal.Handlers
@@ -37,9 +39,36 @@ namespace act.web.api.Internal.Handlers
 
         #region Methods
 
+        /// <summary>
+        /// The request's authentication, which the secure message filter shares: Basic with the
+        /// Act-Database-Name header logs on in a new session, and Bearer takes a token whose session
+        /// is still held. Returns the session's claims, or null for none.
+        /// </summary>
+        public static TokenClaims Authenticate(HttpRequestMessage request, IJsonWebTokenParser parser, IActInstanceProvider provider, IActAuthenticator authenticator)
+        {
+            var authorization = request.Headers.Authorization;
+
+            if (authorization?.Scheme.Equals("Bearer", StringComparison.OrdinalIgnoreCase) == true)
+            {
+                var claims = parser.Parse(authorization.Parameter);
+
+                return claims != null && provider.GetInstance(claims) != null ? claims : null;
+            }
+
+            if (authorization?.Scheme.Equals("Basic", StringComparison.OrdinalIgnoreCase) != true
+                || !request.Headers.TryGetValues("Act-Database-Name", out var databases))
+            {
+                return null;
+            }
+
+            var credentials = Encoding.UTF8.GetString(Convert.FromBase64String(authorization.Parameter ?? "")).Split(new[] { ':' }, 2);
+
+            return credentials.Length < 2 ? null : authenticator.Logon(credentials[0], credentials[1], databases.First());
+        }
+
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
-            var claims = ActAuthentication.Authenticate(request, Parser, Provider, authenticator);
+            var claims = Authenticate(request, Parser, Provider, authenticator);
 
             if (claims == null)
             {
