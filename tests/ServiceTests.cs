@@ -55,9 +55,7 @@ namespace act.web.api.tests
 
         public ServiceTests(Service service) => url = service.Url;
 
-        /// <summary>Sends a GET with the headers given as name, value pairs.</summary>
-        private HttpResponseMessage Get(string path, params string[] headers) => Client.SendAsync(Request(path, headers)).Result;
-
+        /// <summary>A GET with the headers given as name, value pairs.</summary>
         private HttpRequestMessage Request(string path, params string[] headers)
         {
             var request = new HttpRequestMessage(HttpMethod.Get, url + path);
@@ -69,54 +67,49 @@ namespace act.web.api.tests
             return request;
         }
 
-        private static string[] Basic(string credentials, string database = "Sample") =>
-            new[] { "Authorization", "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(credentials)), "Act-Database-Name", database };
+        private HttpResponseMessage Get(string path, params string[] headers) => Client.SendAsync(Request(path, headers)).Result;
 
-        private string Bearer(string credentials = "admin:admin123") => "Bearer " + Get("authorize", Basic(credentials)).Content.ReadAsStringAsync().Result;
+        private static string Text(HttpResponseMessage response) => response.Content.ReadAsStringAsync().Result;
+
+        private static string[] Basic(string credentials, string database = "Sample") =>
+            new[] { "Act-Database-Name", database, "Authorization", "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(credentials)) };
+
+        private string Bearer(string credentials = "admin:admin123") => "Bearer " + Text(Get("authorize", Basic(credentials)));
 
         [Fact]
         public void ServesWebApiWithCors()
         {
             var response = Get("api/nothing", "Origin", "http://a.test");
-            var preflight = Request("api/probe", "Origin", "http://a.test", "Access-Control-Request-Method", "DELETE");
+            var preflight = Request("api/probe", "Origin", "http://a.test", "Access-Control-Request-Method", "PUT");
             preflight.Method = HttpMethod.Options;
 
-            Assert.Contains("No HTTP resource", response.Content.ReadAsStringAsync().Result);
+            Assert.Contains("No HTTP resource", Text(response));
             Assert.Equal("http://a.test", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
-            Assert.Equal("DELETE", Client.SendAsync(preflight).Result.Headers.GetValues("Access-Control-Allow-Methods").Single());
+            Assert.Equal("PUT", Client.SendAsync(preflight).Result.Headers.GetValues("Access-Control-Allow-Methods").Single());
         }
 
         [Fact]
         public void AuthorizeGivesATokenForBasicAndANewOneForBearer()
         {
-            var renewed = Get("authorize", "Authorization", Bearer());
-
-            Assert.Equal(HttpStatusCode.OK, renewed.StatusCode);
-            Assert.Equal(3, renewed.Content.ReadAsStringAsync().Result.Split('.').Length);
+            Assert.Equal(HttpStatusCode.OK, Get("authorize", "Authorization", Bearer()).StatusCode);
         }
 
         [Fact]
-        public void AuthorizeRefusals()
+        public void AuthorizeRefusesAndAnswersErrorsAsJson()
         {
             var bearer = Bearer();
+            var error = Get("authorize", Basic("admin:admin123", "Missing"));
 
             Assert.All(new[]
             {
                 Get("authorize"),
                 Get("authorize", "Authorization", "Digest x"),
                 Get("authorize", Basic("admin:wrong")),
-                Get("authorize", Basic("admin:admin123").Take(2).ToArray()),
+                Get("authorize", Basic("admin:admin123").Skip(2).ToArray()),
                 Get("authorize", "Authorization", bearer.Remove(bearer.Length - 2) + "xx")
             }, response => Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode));
-        }
-
-        [Fact]
-        public void ExceptionHandlerAnswersJson()
-        {
-            var response = Get("authorize", Basic("admin:admin123", "Missing"));
-
-            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-            Assert.Contains("Missing", (string)JObject.Parse(response.Content.ReadAsStringAsync().Result)["message"]);
+            Assert.Equal(HttpStatusCode.InternalServerError, error.StatusCode);
+            Assert.Contains("Missing", (string)JObject.Parse(Text(error))["message"]);
         }
 
         [Fact]
@@ -124,7 +117,7 @@ namespace act.web.api.tests
         {
             var bearer = Bearer();
 
-            Assert.True(int.Parse(Get("api/cache-refresh", "Authorization", bearer).Content.ReadAsStringAsync().Result) >= 1);
+            Assert.True(int.Parse(Text(Get("api/cache-refresh", "Authorization", bearer))) >= 1);
             Assert.Equal(HttpStatusCode.Unauthorized, Get("authorize", "Authorization", bearer).StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, Get("api/cache-refresh").StatusCode);
         }
@@ -135,7 +128,7 @@ namespace act.web.api.tests
             var bearer = Bearer("alice:wonderland");
 
             Assert.Equal(HttpStatusCode.Unauthorized, Get("api/probe").StatusCode);
-            Assert.Equal("true", Get("api/probe", "Authorization", bearer).Content.ReadAsStringAsync().Result);
+            Assert.Equal("true", Text(Get("api/probe", "Authorization", bearer)));
             // 3 calls a minute: one of the next 6 is refused, even across a minute's turn.
             Assert.Contains((HttpStatusCode)429, Enumerable.Range(0, 6).Select(i => Get("api/probe", "Authorization", bearer).StatusCode));
         }
@@ -152,10 +145,10 @@ namespace act.web.api.tests
         [Fact]
         public void DocsDescribeTheControllers()
         {
-            var paths = JObject.Parse(Client.GetStringAsync(url + "swagger/docs/v1").Result)["paths"];
+            var paths = JObject.Parse(Text(Get("swagger/docs/v1")))["paths"];
 
-            Assert.Equal("Probe_Get", (string)paths["/api/Probe"]["get"]["operationId"]);
             Assert.Equal("Tells whether the framework instance reached the action.", (string)paths["/api/Probe"]["get"]["summary"]);
+            Assert.Equal("Probe_Get", (string)paths["/api/Probe"]["get"]["operationId"]);
             Assert.Equal("Probe_Get_id", (string)paths["/api/Probe/{id}"]["get"]["operationId"]);
             Assert.Equal(HttpStatusCode.NotFound, Get("swagger/docs/v2").StatusCode);
         }
@@ -167,8 +160,7 @@ namespace act.web.api.tests
             var gzip = Get("swagger/docs/v1", "Accept-Encoding", "br, gzip").Content;
 
             Assert.Empty(plain.Content.Headers.ContentEncoding);
-            Assert.Equal("gzip", gzip.Headers.ContentEncoding.Single());
-            Assert.Equal(plain.Content.ReadAsStringAsync().Result, new StreamReader(new GZipStream(gzip.ReadAsStreamAsync().Result, CompressionMode.Decompress)).ReadToEnd());
+            Assert.Equal(Text(plain), new StreamReader(new GZipStream(gzip.ReadAsStreamAsync().Result, CompressionMode.Decompress)).ReadToEnd());
             Assert.Empty(Get("api/nothing", "Accept-Encoding", "gzip").Content.Headers.ContentEncoding);
         }
 

@@ -19,33 +19,20 @@ namespace act.web.api.Auth
         /// <summary>The framework instance of the claims' session, or null once it is gone.</summary>
         ActFramework GetInstance(TokenClaims claims);
 
-        /// <summary>Drops and logs off every session held for the database, and returns how many.</summary>
+        /// <summary>Drops and logs off the sessions of the database, and returns how many.</summary>
         int Refresh(string database);
     }
 
-    /// <summary>
-    /// Logs users on to the framework and holds each logged-on instance by its session id.
-    /// </summary>
+    /// <summary>Logs users on to the framework and holds each instance by its session id.</summary>
     public class ActConnector : IActInstanceProvider, IActAuthenticator
     {
-        #region Ctor
+        private readonly ILog log;
+        private readonly ConcurrentDictionary<Guid, Tuple<string, ActFramework>> sessions = new ConcurrentDictionary<Guid, Tuple<string, ActFramework>>();
 
         public ActConnector(INeededMapProvider neededMapProvider, ILog log)
         {
             this.log = log;
         }
-
-        #endregion
-
-        #region Variables
-
-        private readonly ILog log;
-
-        private readonly ConcurrentDictionary<Guid, Tuple<string, ActFramework>> sessions = new ConcurrentDictionary<Guid, Tuple<string, ActFramework>>();
-
-        #endregion
-
-        #region Methods
 
         public TokenClaims Logon(string userName, string password, string database)
         {
@@ -77,11 +64,11 @@ namespace act.web.api.Auth
         {
             var dropped = 0;
 
-            foreach (var session in sessions.Where(s => s.Value.Item1 == database))
+            foreach (var id in sessions.Where(s => s.Value.Item1 == database).Select(s => s.Key))
             {
-                if (sessions.TryRemove(session.Key, out var removed))
+                if (sessions.TryRemove(id, out var session))
                 {
-                    removed.Item2.LogOff();
+                    session.Item2.LogOff();
                     dropped++;
                 }
             }
@@ -89,7 +76,5 @@ namespace act.web.api.Auth
             log.Info($"Cache of '{database}' refreshed: {dropped} sessions dropped");
             return dropped;
         }
-
-        #endregion
     }
 }

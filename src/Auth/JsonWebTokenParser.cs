@@ -18,46 +18,32 @@ namespace act.web.api.Auth
     /// <summary>Signs and checks bearer tokens with HS256 and the bearer key.</summary>
     public class JsonWebTokenParser : IJsonWebTokenParser
     {
-        #region Ctor
+        private readonly string key;
+        private readonly IJsonSerializer serializer = new JsonNetSerializer();
 
         public JsonWebTokenParser(string key)
         {
             this.key = key;
         }
 
-        #endregion
-
-        #region Variables
-
-        private readonly string key;
-
-        private static readonly IJsonSerializer Serializer = new JsonNetSerializer();
-
-        #endregion
-
-        #region Methods
-
         public string Create(TokenClaims claims)
         {
             claims.IssuedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
-            return new JwtEncoder(new HMACSHA256Algorithm(), Serializer, new JwtBase64UrlEncoder()).Encode(claims, key);
+            return new JwtEncoder(new HMACSHA256Algorithm(), serializer, new JwtBase64UrlEncoder()).Encode(claims, key);
         }
 
         public TokenClaims Parse(string token)
         {
-            var decoder = new JwtDecoder(Serializer, new JwtValidator(Serializer, new UtcDateTimeProvider()), new JwtBase64UrlEncoder(), new HMACSHA256Algorithm());
-
             try
             {
-                return decoder.DecodeToObject<TokenClaims>(token, key, true);
+                return new JwtDecoder(serializer, new JwtValidator(serializer, new UtcDateTimeProvider()), new JwtBase64UrlEncoder(), new HMACSHA256Algorithm())
+                    .DecodeToObject<TokenClaims>(token, key, true);
             }
             catch (Exception)
             {
                 return null;
             }
         }
-
-        #endregion
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
@@ -13,12 +12,18 @@ using log4net;
 namespace act.web.api.Security
 {
     /// <summary>
-    /// The global filter: before any action the caller is authenticated (else 401), its session's
-    /// framework instance is put into the request's properties, and the rate limit is asked (else 429).
+    /// The global filter: before any action the caller is authenticated (else 401), its framework
+    /// instance goes into the request's properties, and the rate limit is asked (else 429).
     /// </summary>
     public class SecureMessageAttribute : ActionFilterAttribute
     {
-        #region Ctor
+        public const string ActFrameworkProperty = "ActFramework";
+
+        private readonly IJsonWebTokenParser parser;
+        private readonly IActInstanceProvider provider;
+        private readonly IActAuthenticator authenticator;
+        private readonly IRateLimitService rateLimit;
+        private readonly ILog log;
 
         public SecureMessageAttribute(IJsonWebTokenParser parser, IActInstanceProvider provider, IActAuthenticator authenticator, IRateLimitService rateLimit, ILog log)
         {
@@ -28,23 +33,6 @@ namespace act.web.api.Security
             this.rateLimit = rateLimit;
             this.log = log;
         }
-
-        #endregion
-
-        #region Variables
-
-        /// <summary>The request property that holds the caller's ActFramework instance.</summary>
-        public const string ActFrameworkProperty = "ActFramework";
-
-        private readonly IJsonWebTokenParser parser;
-        private readonly IActInstanceProvider provider;
-        private readonly IActAuthenticator authenticator;
-        private readonly IRateLimitService rateLimit;
-        private readonly ILog log;
-
-        #endregion
-
-        #region Methods
 
         public override async Task OnActionExecutingAsync(HttpActionContext actionContext, CancellationToken cancellationToken)
         {
@@ -65,7 +53,5 @@ namespace act.web.api.Security
                 actionContext.Response = request.CreateResponse((HttpStatusCode)429);
             }
         }
-
-        #endregion
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for the OWIN self-host packages (Owin, Microsoft.Owin, Microsoft.Owin.Hosting,
-// Microsoft.Owin.Host.HttpListener, Microsoft.Owin.Cors, Microsoft.AspNet.WebApi.Owin), not served
-// here: serves the application on System.Net.HttpListener.
+// Microsoft.Owin.Host.HttpListener, Microsoft.Owin.Cors, Microsoft.AspNet.WebApi.Owin), not served here.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,8 +17,7 @@ namespace Microsoft.Owin
 {
     public class OwinContext
     {
-        public HttpListenerRequest Request;
-        public HttpListenerResponse Response;
+        public HttpListenerContext Context;
 
         /// <summary>The served URL's path that the request came under, such as /act.web.api.</summary>
         public string PathBase;
@@ -43,64 +41,58 @@ namespace Owin
 
     public static class AppBuilderExtensions
     {
-        /// <summary>Allows any origin; answers a preflight with the requested method and headers.</summary>
+        /// <summary>Allows any origin, and answers a preflight with the requested method and headers.</summary>
         public static IAppBuilder UseCors(this IAppBuilder app, CorsOptions options)
         {
             return app.Use((context, next) =>
             {
-                var headers = context.Request.Headers;
-                if (headers["Origin"] == null)
+                var request = context.Context.Request;
+                if (request.Headers["Origin"] == null)
                 {
                     return next();
                 }
 
-                context.Response.AddHeader("Access-Control-Allow-Origin", headers["Origin"]);
-                if (context.Request.HttpMethod != "OPTIONS" || headers["Access-Control-Request-Method"] == null)
+                context.Context.Response.AddHeader("Access-Control-Allow-Origin", request.Headers["Origin"]);
+                if (request.HttpMethod != "OPTIONS" || request.Headers["Access-Control-Request-Method"] == null)
                 {
                     return next();
                 }
 
-                context.Response.AddHeader("Access-Control-Allow-Methods", headers["Access-Control-Request-Method"]);
-                context.Response.AddHeader("Access-Control-Allow-Headers", headers["Access-Control-Request-Headers"] ?? "");
+                context.Context.Response.AddHeader("Access-Control-Allow-Methods", request.Headers["Access-Control-Request-Method"]);
+                context.Context.Response.AddHeader("Access-Control-Allow-Headers", request.Headers["Access-Control-Request-Headers"] ?? "");
                 return Task.CompletedTask;
             });
         }
 
         public static IAppBuilder UseWebApi(this IAppBuilder app, HttpServer server)
         {
-            var invoker = new HttpMessageInvoker(server, false);
-
             return app.Use(async (context, next) =>
             {
-                var request = new HttpRequestMessage(new HttpMethod(context.Request.HttpMethod), context.Request.Url);
-                if (context.Request.HasEntityBody)
+                var listenerRequest = context.Context.Request;
+                var request = new HttpRequestMessage(new HttpMethod(listenerRequest.HttpMethod), listenerRequest.Url);
+                request.Content = listenerRequest.HasEntityBody ? new StreamContent(listenerRequest.InputStream) : null;
+                foreach (var name in listenerRequest.Headers.AllKeys)
                 {
-                    request.Content = new StreamContent(context.Request.InputStream);
-                }
-
-                foreach (var name in context.Request.Headers.AllKeys)
-                {
-                    var values = context.Request.Headers.GetValues(name);
-                    if (!request.Headers.TryAddWithoutValidation(name, values))
+                    if (!request.Headers.TryAddWithoutValidation(name, listenerRequest.Headers.GetValues(name)))
                     {
-                        request.Content?.Headers.TryAddWithoutValidation(name, values);
+                        request.Content?.Headers.TryAddWithoutValidation(name, listenerRequest.Headers.GetValues(name));
                     }
                 }
 
                 request.SetRequestContext(new HttpRequestContext { Configuration = server.Configuration, VirtualPathRoot = context.PathBase });
 
-                using (var response = await invoker.SendAsync(request, CancellationToken.None))
+                using (var response = await new HttpMessageInvoker(server, false).SendAsync(request, CancellationToken.None))
                 {
-                    context.Response.StatusCode = (int)response.StatusCode;
                     var body = response.Content == null ? new byte[0] : await response.Content.ReadAsByteArrayAsync();
                     var headers = response.Content == null ? response.Headers : response.Headers.Concat(response.Content.Headers);
+                    context.Context.Response.StatusCode = (int)response.StatusCode;
                     foreach (var header in headers.Where(h => h.Key != "Content-Length" && h.Key != "Transfer-Encoding"))
                     {
-                        context.Response.AddHeader(header.Key, string.Join(", ", header.Value));
+                        context.Context.Response.AddHeader(header.Key, string.Join(", ", header.Value));
                     }
 
-                    context.Response.ContentLength64 = body.Length;
-                    await context.Response.OutputStream.WriteAsync(body, 0, body.Length);
+                    context.Context.Response.ContentLength64 = body.Length;
+                    await context.Context.Response.OutputStream.WriteAsync(body, 0, body.Length);
                 }
             });
         }
@@ -118,59 +110,50 @@ namespace Microsoft.Owin.Hosting
 
     public static class WebApp
     {
-        /// <summary>Builds TStartup and serves every URL of the options until the result is disposed.</summary>
+        /// <summary>Builds TStartup and serves the options' URLs on HttpListener until the result is disposed.</summary>
         public static IDisposable Start<TStartup>(StartOptions options)
         {
-            var app = new AppBuilder();
-            typeof(TStartup).GetMethod("Configuration").Invoke(Activator.CreateInstance<TStartup>(), new object[] { app });
+            var middleware = new AppBuilder();
+            typeof(TStartup).GetMethod("Configuration").Invoke(Activator.CreateInstance<TStartup>(), new object[] { middleware });
 
             var listener = new HttpListener();
             options.Urls.ForEach(url => listener.Prefixes.Add(url.TrimEnd('/') + "/"));
             listener.Start();
+
             var paths = options.Urls.Select(url => new Uri(url).AbsolutePath.TrimEnd('/')).ToList();
-            Task.Run(() => Listen(listener, app, paths));
+            Task.Run(async () =>
+            {
+                while (listener.IsListening)
+                {
+                    var context = await listener.GetContextAsync().ContinueWith(task => task.IsFaulted ? null : task.Result);
+                    var owinContext = new OwinContext { Context = context, PathBase = paths.First(p => context?.Request.Url.AbsolutePath.StartsWith(p, StringComparison.OrdinalIgnoreCase) != false) };
+
+                    _ = context == null ? null : middleware.Invoke(owinContext, 0).ContinueWith(task =>
+                    {
+                        if (task.IsFaulted)
+                        {
+                            context.Response.StatusCode = 500;
+                        }
+
+                        context.Response.Close();
+                    });
+                }
+            });
 
             return listener;
         }
 
-        private static async Task Listen(HttpListener listener, AppBuilder app, List<string> paths)
+        private class AppBuilder : List<Func<OwinContext, Func<Task>, Task>>, IAppBuilder
         {
-            while (listener.IsListening)
-            {
-                var listenerContext = await listener.GetContextAsync().ContinueWith(task => task.IsFaulted ? null : task.Result);
-                if (listenerContext == null)
-                {
-                    continue;
-                }
-
-                var path = listenerContext.Request.Url.AbsolutePath;
-                var context = new OwinContext { Request = listenerContext.Request, Response = listenerContext.Response, PathBase = paths.First(p => path.StartsWith(p, StringComparison.OrdinalIgnoreCase)) };
-
-                _ = app.Invoke(context, 0).ContinueWith(task =>
-                {
-                    if (task.IsFaulted)
-                    {
-                        context.Response.StatusCode = 500;
-                    }
-
-                    context.Response.Close();
-                });
-            }
-        }
-
-        private class AppBuilder : IAppBuilder
-        {
-            private readonly List<Func<OwinContext, Func<Task>, Task>> middleware = new List<Func<OwinContext, Func<Task>, Task>>();
-
             public IAppBuilder Use(Func<OwinContext, Func<Task>, Task> handler)
             {
-                middleware.Add(handler);
+                Add(handler);
                 return this;
             }
 
             public Task Invoke(OwinContext context, int index)
             {
-                return index < middleware.Count ? middleware[index](context, () => Invoke(context, index + 1)) : Task.CompletedTask;
+                return index < Count ? this[index](context, () => Invoke(context, index + 1)) : Task.CompletedTask;
             }
         }
     }

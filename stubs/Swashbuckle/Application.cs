@@ -1,5 +1,5 @@
-// Stand-in for the API docs of Swashbuckle.Core, not served here: serves swagger/docs/{apiVersion}
-// as a Swagger 2.0 document of what Web API's ApiExplorer describes.
+// Stand-in for the API docs of Swashbuckle.Core, not served here: swagger/docs/{apiVersion} is a
+// Swagger 2.0 document of what Web API's ApiExplorer describes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -74,18 +74,14 @@ namespace Swashbuckle.Application
                         @in = p.Source == ApiParameterSource.FromBody ? "body" : path.Contains("{" + p.Name + "}") ? "path" : "query",
                         required = !p.ParameterDescriptor.IsOptional,
                         type = TypeName(p.ParameterDescriptor.ParameterType),
-                        schema = TypeName(p.ParameterDescriptor.ParameterType) == null ? Definition(p.ParameterDescriptor.ParameterType, definitions) : null
+                        schema = TypeName(p.ParameterDescriptor.ParameterType) == null ? Reference(p.ParameterDescriptor.ParameterType, definitions) : null
                     }).ToList(),
                     responses = new Dictionary<string, Schema> { ["200"] = new Schema { description = "OK" } }
                 };
 
                 operationFilters.ForEach(filter => filter.Apply(operation, description));
 
-                if (!paths.ContainsKey(path))
-                {
-                    paths[path] = new Dictionary<string, Operation>();
-                }
-
+                paths[path] = paths.ContainsKey(path) ? paths[path] : new Dictionary<string, Operation>();
                 paths[path][group.Key.Split(' ')[1]] = operation;
             }
 
@@ -108,12 +104,10 @@ namespace Swashbuckle.Application
             return xmlComments.Value.CreateNavigator().SelectSingleNode($"//member[@name='{member.Replace('+', '.')}']/summary")?.Value.Trim();
         }
 
-        private Schema Definition(Type type, IDictionary<string, Schema> definitions)
+        private Schema Reference(Type type, IDictionary<string, Schema> definitions)
         {
-            var id = fullTypeNames ? type.FullName : type.Name;
-            definitions[id] = new Schema { type = "object" };
-
-            return new Schema { @ref = "#/definitions/" + id };
+            definitions[fullTypeNames ? type.FullName : type.Name] = new Schema { type = "object" };
+            return new Schema { @ref = "#/definitions/" + (fullTypeNames ? type.FullName : type.Name) };
         }
 
         private static string TypeName(Type type)

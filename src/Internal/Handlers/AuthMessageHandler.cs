@@ -11,12 +11,13 @@ using log4net;
 
 namespace act.web.api.Internal.Handlers
 {
-    /// <summary>
-    /// The authorize route: answers an authenticated request with a new bearer token for its session.
-    /// </summary>
+    /// <summary>The authorize route: a new bearer token for the authenticated caller's session.</summary>
     public class AuthMessageHandler : HttpMessageHandler
     {
-        #region Ctor
+        protected readonly IJsonWebTokenParser Parser;
+        protected readonly IActInstanceProvider Provider;
+        private readonly IActAuthenticator authenticator;
+        private readonly ILog log;
 
         public AuthMessageHandler(IJsonWebTokenParser parser, IActInstanceProvider provider, IActAuthenticator authenticator, ILog log)
         {
@@ -26,23 +27,10 @@ namespace act.web.api.Internal.Handlers
             this.log = log;
         }
 
-        #endregion
-
-        #region Variables
-
-        protected readonly IJsonWebTokenParser Parser;
-        protected readonly IActInstanceProvider Provider;
-        private readonly IActAuthenticator authenticator;
-        private readonly ILog log;
-
-        #endregion
-
-        #region Methods
-
         /// <summary>
-        /// The request's authentication, which the secure message filter shares: Basic with the
-        /// Act-Database-Name header logs on in a new session, and Bearer takes a token whose session
-        /// is still held. Returns the session's claims, or null for none.
+        /// The request's authentication, shared with the secure message filter: Basic with the
+        /// Act-Database-Name header logs on in a new session, Bearer takes a token whose session is
+        /// still held. Returns the session's claims, or null.
         /// </summary>
         public static TokenClaims Authenticate(HttpRequestMessage request, IJsonWebTokenParser parser, IActInstanceProvider provider, IActAuthenticator authenticator)
         {
@@ -82,7 +70,5 @@ namespace act.web.api.Internal.Handlers
         {
             return new HttpResponseMessage { Content = new StringContent(Parser.Create(claims)) };
         }
-
-        #endregion
     }
 }
