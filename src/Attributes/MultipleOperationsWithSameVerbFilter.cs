@@ -13,12 +13,10 @@ namespace act.web.api.Attributes
     {
         public void Apply(Operation operation, ApiDescription apiDescription)
         {
-            var action = apiDescription.ActionDescriptor;
-            var sameVerb = action.Configuration.Services.GetApiExplorer().ApiDescriptions.Count(d =>
-                d.ActionDescriptor.ControllerDescriptor.ControllerType == action.ControllerDescriptor.ControllerType
-                && d.HttpMethod == apiDescription.HttpMethod);
+            var controller = apiDescription.ActionDescriptor.ControllerDescriptor;
 
-            if (sameVerb > 1 && operation.parameters != null)
+            if (controller.Configuration.Services.GetApiExplorer().ApiDescriptions.Count(d =>
+                d.ActionDescriptor.ControllerDescriptor.ControllerType == controller.ControllerType && d.HttpMethod == apiDescription.HttpMethod) > 1)
             {
                 operation.operationId += string.Concat(operation.parameters.Select(p => "_" + p.name));
             }

@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
-using act.web.api.Models;
 using Act.Framework;
 using Act.SDK.Mapping;
+using act.web.api.Models;
+using JWT;
+using JWT.Algorithms;
+using JWT.Serializers;
 using log4net;
 
 namespace act.web.api.Auth
@@ -23,7 +26,6 @@ namespace act.web.api.Auth
         int Refresh(string database);
     }
 
-    /// <summary>Logs users on to the framework and holds each instance by its session id.</summary>
     public class ActConnector : IActInstanceProvider, IActAuthenticator
     {
         private readonly ILog log;
@@ -75,6 +77,46 @@ namespace act.web.api.Auth
 
             log.Info($"Cache of '{database}' refreshed: {dropped} sessions dropped");
             return dropped;
+        }
+    }
+
+    public interface IJsonWebTokenParser
+    {
+        string Create(TokenClaims claims);
+
+        /// <summary>The token's claims, or null when it is malformed or its signature fails.</summary>
+        TokenClaims Parse(string token);
+    }
+
+    /// <summary>Signs and checks bearer tokens with HS256 and the bearer key.</summary>
+    public class JsonWebTokenParser : IJsonWebTokenParser
+    {
+        private readonly string key;
+        private readonly IJsonSerializer serializer = new JsonNetSerializer();
+
+        public JsonWebTokenParser(string key)
+        {
+            this.key = key;
+        }
+
+        public string Create(TokenClaims claims)
+        {
+            claims.IssuedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+
+            return new JwtEncoder(new HMACSHA256Algorithm(), serializer, new JwtBase64UrlEncoder()).Encode(claims, key);
+        }
+
+        public TokenClaims Parse(string token)
+        {
+            try
+            {
+                return new JwtDecoder(serializer, new JwtValidator(serializer, new UtcDateTimeProvider()), new JwtBase64UrlEncoder(), new HMACSHA256Algorithm())
+                    .DecodeToObject<TokenClaims>(token, key, true);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 
 namespace act.web.api.Models
 {
-    /// <summary>The claims of a bearer token.</summary>
     public class TokenClaims
     {
         public string Database { get; set; }

@@ -1,5 +1,5 @@
-// Stand-in for the CRM framework that the service logs users on through (not served here). A
-// database is a text file databases/NAME.txt beside the program, one "user name:password" line a user.
+// Stand-in for the CRM framework, which cannot be had here. A database is the text file
+// databases/NAME.txt beside the program, with a "user name:password" line for each user.
 using System;
 using System.IO;
 using System.Linq;
@@ -13,10 +13,6 @@ namespace Act.Framework
 
         public bool IsLoggedOn { get; private set; }
 
-        /// <summary>
-        /// Throws FileNotFoundException for an unknown database and UnauthorizedAccessException for an
-        /// unknown user or a wrong password.
-        /// </summary>
         public void LogOn(string userName, string password, string databaseName)
         {
             var file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "databases", databaseName + ".txt");
@@ -25,12 +21,11 @@ namespace Act.Framework
                 throw new FileNotFoundException(string.Format(Messages.GetString("DatabaseNotFound"), databaseName));
             }
 
-            if (!File.ReadAllLines(file).Contains(userName + ":" + password))
+            IsLoggedOn = File.ReadAllLines(file).Contains(userName + ":" + password);
+            if (!IsLoggedOn)
             {
                 throw new UnauthorizedAccessException(Messages.GetString("InvalidLogon"));
             }
-
-            IsLoggedOn = true;
         }
 
         public void LogOff()

@@ -1,6 +1,5 @@
 // Stand-in for the WebApi compression packages (System.Net.Http.Extensions.Compression.Core,
 // Microsoft.AspNet.WebApi.Extensions.Compression.Server), not served here.
-using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -26,7 +25,6 @@ namespace System.Net.Http.Extensions
     {
         public abstract string EncodingType { get; }
 
-        /// <summary>A stream that compresses into the output and leaves it open.</summary>
         protected abstract Stream CreateStream(Stream output);
 
         public byte[] Compress(byte[] data)
@@ -48,14 +46,14 @@ namespace System.Net.Http.Extensions.Compression.Core.Compressors
     {
         public override string EncodingType => "gzip";
 
-        protected override Stream CreateStream(Stream output) => new GZipStream(output, CompressionMode.Compress, true);
+        protected override Stream CreateStream(Stream output) => new GZipStream(output, CompressionMode.Compress);
     }
 
     public class DeflateCompressor : Compressor
     {
         public override string EncodingType => "deflate";
 
-        protected override Stream CreateStream(Stream output) => new DeflateStream(output, CompressionMode.Compress, true);
+        protected override Stream CreateStream(Stream output) => new DeflateStream(output, CompressionMode.Compress);
     }
 }
 

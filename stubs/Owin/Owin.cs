@@ -17,7 +17,8 @@ namespace Microsoft.Owin
 {
     public class OwinContext
     {
-        public HttpListenerContext Context;
+        public HttpListenerRequest Request;
+        public HttpListenerResponse Response;
 
         /// <summary>The served URL's path that the request came under, such as /act.web.api.</summary>
         public string PathBase;
@@ -41,25 +42,24 @@ namespace Owin
 
     public static class AppBuilderExtensions
     {
-        /// <summary>Allows any origin, and answers a preflight with the requested method and headers.</summary>
         public static IAppBuilder UseCors(this IAppBuilder app, CorsOptions options)
         {
             return app.Use((context, next) =>
             {
-                var request = context.Context.Request;
+                var request = context.Request;
                 if (request.Headers["Origin"] == null)
                 {
                     return next();
                 }
 
-                context.Context.Response.AddHeader("Access-Control-Allow-Origin", request.Headers["Origin"]);
+                context.Response.AddHeader("Access-Control-Allow-Origin", request.Headers["Origin"]);
                 if (request.HttpMethod != "OPTIONS" || request.Headers["Access-Control-Request-Method"] == null)
                 {
                     return next();
                 }
 
-                context.Context.Response.AddHeader("Access-Control-Allow-Methods", request.Headers["Access-Control-Request-Method"]);
-                context.Context.Response.AddHeader("Access-Control-Allow-Headers", request.Headers["Access-Control-Request-Headers"] ?? "");
+                context.Response.AddHeader("Access-Control-Allow-Methods", request.Headers["Access-Control-Request-Method"]);
+                context.Response.AddHeader("Access-Control-Allow-Headers", request.Headers["Access-Control-Request-Headers"] ?? "");
                 return Task.CompletedTask;
             });
         }
@@ -68,14 +68,13 @@ namespace Owin
         {
             return app.Use(async (context, next) =>
             {
-                var listenerRequest = context.Context.Request;
-                var request = new HttpRequestMessage(new HttpMethod(listenerRequest.HttpMethod), listenerRequest.Url);
-                request.Content = listenerRequest.HasEntityBody ? new StreamContent(listenerRequest.InputStream) : null;
-                foreach (var name in listenerRequest.Headers.AllKeys)
+                var request = new HttpRequestMessage(new HttpMethod(context.Request.HttpMethod), context.Request.Url);
+                request.Content = context.Request.HasEntityBody ? new StreamContent(context.Request.InputStream) : null;
+                foreach (var name in context.Request.Headers.AllKeys)
                 {
-                    if (!request.Headers.TryAddWithoutValidation(name, listenerRequest.Headers.GetValues(name)))
+                    if (!request.Headers.TryAddWithoutValidation(name, context.Request.Headers.GetValues(name)))
                     {
-                        request.Content?.Headers.TryAddWithoutValidation(name, listenerRequest.Headers.GetValues(name));
+                        request.Content?.Headers.TryAddWithoutValidation(name, context.Request.Headers.GetValues(name));
                     }
                 }
 
@@ -85,14 +84,14 @@ namespace Owin
                 {
                     var body = response.Content == null ? new byte[0] : await response.Content.ReadAsByteArrayAsync();
                     var headers = response.Content == null ? response.Headers : response.Headers.Concat(response.Content.Headers);
-                    context.Context.Response.StatusCode = (int)response.StatusCode;
-                    foreach (var header in headers.Where(h => h.Key != "Content-Length" && h.Key != "Transfer-Encoding"))
+                    context.Response.StatusCode = (int)response.StatusCode;
+                    foreach (var header in headers.Where(h => h.Key != "Content-Length"))
                     {
-                        context.Context.Response.AddHeader(header.Key, string.Join(", ", header.Value));
+                        context.Response.AddHeader(header.Key, string.Join(", ", header.Value));
                     }
 
-                    context.Context.Response.ContentLength64 = body.Length;
-                    await context.Context.Response.OutputStream.WriteAsync(body, 0, body.Length);
+                    context.Response.ContentLength64 = body.Length;
+                    await context.Response.OutputStream.WriteAsync(body, 0, body.Length);
                 }
             });
         }
@@ -110,7 +109,6 @@ namespace Microsoft.Owin.Hosting
 
     public static class WebApp
     {
-        /// <summary>Builds TStartup and serves the options' URLs on HttpListener until the result is disposed.</summary>
         public static IDisposable Start<TStartup>(StartOptions options)
         {
             var middleware = new AppBuilder();
@@ -126,17 +124,11 @@ namespace Microsoft.Owin.Hosting
                 while (listener.IsListening)
                 {
                     var context = await listener.GetContextAsync().ContinueWith(task => task.IsFaulted ? null : task.Result);
-                    var owinContext = new OwinContext { Context = context, PathBase = paths.First(p => context?.Request.Url.AbsolutePath.StartsWith(p, StringComparison.OrdinalIgnoreCase) != false) };
-
-                    _ = context == null ? null : middleware.Invoke(owinContext, 0).ContinueWith(task =>
+                    if (context != null)
                     {
-                        if (task.IsFaulted)
-                        {
-                            context.Response.StatusCode = 500;
-                        }
-
-                        context.Response.Close();
-                    });
+                        var path = context.Request.Url.AbsolutePath;
+                        middleware.Serve(new OwinContext { Request = context.Request, Response = context.Response, PathBase = paths.First(p => path.StartsWith(p, StringComparison.OrdinalIgnoreCase)) });
+                    }
                 }
             });
 
@@ -151,7 +143,20 @@ namespace Microsoft.Owin.Hosting
                 return this;
             }
 
-            public Task Invoke(OwinContext context, int index)
+            public void Serve(OwinContext context)
+            {
+                Invoke(context, 0).ContinueWith(task =>
+                {
+                    if (task.IsFaulted)
+                    {
+                        context.Response.StatusCode = 500;
+                    }
+
+                    context.Response.Close();
+                });
+            }
+
+            private Task Invoke(OwinContext context, int index)
             {
                 return index < Count ? this[index](context, () => Invoke(context, index + 1)) : Task.CompletedTask;
             }

@@ -1,6 +1,5 @@
 // Stand-in for the hosted rate-limit service, which cannot be had here: counts each caller's calls
-// in the current minute against the limit it is given, and answers 200 (go on) or 429 (refused).
-// Start: mono RateLimit.exe http://localhost:8090/ 60
+// in the current minute against a limit, and answers 200 (go on) or 429 (refused).
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -19,27 +18,18 @@ namespace RateLimit
         public static HttpListener Start(string url, int limit)
         {
             var listener = new HttpListener();
+            var calls = new Dictionary<string, int>();
             listener.Prefixes.Add(url);
             listener.Start();
 
             new Thread(() =>
             {
-                var calls = new Dictionary<string, int>();
-                var minute = "";
-
                 while (true)
                 {
                     var context = listener.GetContext();
-                    var now = DateTime.UtcNow.ToString("yyyyMMddHHmm");
-                    if (now != minute)
-                    {
-                        calls.Clear();
-                        minute = now;
-                    }
-
-                    var caller = context.Request.QueryString["caller"] ?? "";
+                    var caller = DateTime.UtcNow.ToString("HH:mm ") + context.Request.QueryString["caller"];
                     calls[caller] = calls.TryGetValue(caller, out var count) ? count + 1 : 1;
-                    context.Response.StatusCode = calls[caller] <= limit ? 200 : 429;
+                    context.Response.StatusCode = calls[caller] > limit ? 429 : 200;
                     context.Response.Close();
                 }
             }) { IsBackground = true }.Start();

@@ -1,6 +1,5 @@
 namespace act.web.api.Services.Preferences
 {
-    // Registered for the hosted API; no line calls a member of them yet.
     public interface IUserPreferencesService { }
     public class UserPreferencesService : IUserPreferencesService { }
     public interface ISalutationPreferenceService { }

@@ -5,6 +5,10 @@ using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Http;
+using System.Web.Http.Batch;
+using System.Web.Http.ExceptionHandling;
+using System.Web.Http.Results;
 using act.web.api.Auth;
 using act.web.api.Models;
 using log4net;
@@ -69,6 +73,55 @@ namespace act.web.api.Internal.Handlers
         protected virtual HttpResponseMessage Reply(HttpRequestMessage request, TokenClaims claims)
         {
             return new HttpResponseMessage { Content = new StringContent(Parser.Create(claims)) };
+        }
+    }
+
+    /// <summary>
+    /// The cache-refresh route: drops the sessions held for the caller's database, so that later
+    /// logons read it afresh, and answers how many were dropped.
+    /// </summary>
+    public class CacheMessageHandler : AuthMessageHandler
+    {
+        public CacheMessageHandler(IJsonWebTokenParser parser, IActInstanceProvider provider, IActAuthenticator authenticator, ILog log)
+            : base(parser, provider, authenticator, log)
+        {
+        }
+
+        protected override HttpResponseMessage Reply(HttpRequestMessage request, TokenClaims claims)
+        {
+            return request.CreateResponse(HttpStatusCode.OK, Provider.Refresh(claims.Database));
+        }
+    }
+
+    public class ApiBatchHandler : DefaultHttpBatchHandler
+    {
+        public ApiBatchHandler(HttpServer server)
+            : base(server)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Logs an exception that escapes a handler or an action and answers its message as JSON: 401
+    /// where the framework refused a logon, else 500.
+    /// </summary>
+    public class ActFrameworkExceptionHandler : IExceptionHandler
+    {
+        private readonly ILog log;
+
+        public ActFrameworkExceptionHandler(ILog log)
+        {
+            this.log = log;
+        }
+
+        public Task HandleAsync(ExceptionHandlerContext context, CancellationToken cancellationToken)
+        {
+            var status = context.Exception is UnauthorizedAccessException ? HttpStatusCode.Unauthorized : HttpStatusCode.InternalServerError;
+
+            log.Error($"{context.Request.Method} {context.Request.RequestUri} failed", context.Exception);
+            context.Result = new ResponseMessageResult(context.Request.CreateResponse(status, new { message = context.Exception.Message }));
+
+            return Task.CompletedTask;
         }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the API docs of Swashbuckle.Core, not served here: swagger/docs/{apiVersion} is a
-// Swagger 2.0 document of what Web API's ApiExplorer describes.
+// Swagger 2.0 document of what Web API's ApiExplorer describes, in the Swagger model below.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,7 +26,6 @@ namespace Swashbuckle.Application
         }
     }
 
-    /// <summary>The docs' settings, and the handler of their route.</summary>
     public class SwaggerDocsConfig : HttpMessageHandler
     {
         internal HttpConfiguration Config;
@@ -119,5 +118,34 @@ namespace Swashbuckle.Application
                 : type.IsPrimitive ? "integer"
                 : type == typeof(string) || type == typeof(Guid) || type == typeof(DateTime) || type.IsEnum ? "string" : null;
         }
+    }
+}
+
+namespace Swashbuckle.Swagger
+{
+    public interface IOperationFilter
+    {
+        void Apply(Operation operation, ApiDescription apiDescription);
+    }
+
+    public class Operation
+    {
+        public string operationId, summary;
+        public IList<Parameter> parameters;
+        public IDictionary<string, Schema> responses;
+    }
+
+    public class Parameter
+    {
+        public string name, @in, type;
+        public bool required;
+        public Schema schema;
+    }
+
+    public class Schema
+    {
+        [JsonProperty("$ref")]
+        public string @ref;
+        public string type, description;
     }
 }
