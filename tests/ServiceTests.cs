@@ -25,7 +25,7 @@ namespace act.web.api.tests
         public int Get(int id) => id;
     }
 
-    /// <summary>The service started as mono-service starts it, and the rate-limit stand-in that App.config names.</summary>
+    /// <summary>The service started as mono-service starts it, and the rate-limit stand-in App.config names.</summary>
     public class Service : ActWebApiService, IDisposable
     {
         public readonly string Url;
@@ -89,10 +89,7 @@ namespace act.web.api.tests
         }
 
         [Fact]
-        public void AuthorizeGivesATokenForBasicAndANewOneForBearer()
-        {
-            Assert.Equal(HttpStatusCode.OK, Get("authorize", "Authorization", Bearer()).StatusCode);
-        }
+        public void AuthorizeGivesATokenForBasicAndANewOneForBearer() => Assert.Equal(HttpStatusCode.OK, Get("authorize", "Authorization", Bearer()).StatusCode);
 
         [Fact]
         public void AuthorizeRefusesAndAnswersErrorsAsJson()
