@@ -69,12 +69,17 @@ namespace act.web.api.tests
 
         private HttpResponseMessage Get(string path, params string[] headers) => Client.SendAsync(Request(path, headers)).Result;
 
-        private static string Text(HttpResponseMessage response) => response.Content.ReadAsStringAsync().Result;
+        /// <summary>The reply's status code and body, as "401 {...}".</summary>
+        private string Call(string path, params string[] headers)
+        {
+            var response = Get(path, headers);
+            return (int)response.StatusCode + " " + response.Content.ReadAsStringAsync().Result;
+        }
 
         private static string[] Basic(string credentials, string database = "Sample") =>
             new[] { "Act-Database-Name", database, "Authorization", "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(credentials)) };
 
-        private string Bearer(string credentials = "admin:admin123") => "Bearer " + Text(Get("authorize", Basic(credentials)));
+        private string[] Bearer(string credentials = "admin:admin123") => new[] { "Authorization", "Bearer " + Call("authorize", Basic(credentials)).Substring(4) };
 
         [Fact]
         public void ServesWebApiWithCors()
@@ -83,30 +88,23 @@ namespace act.web.api.tests
             var preflight = Request("api/probe", "Origin", "http://a.test", "Access-Control-Request-Method", "PUT");
             preflight.Method = HttpMethod.Options;
 
-            Assert.Contains("No HTTP resource", Text(response));
+            Assert.Contains("No HTTP resource", response.Content.ReadAsStringAsync().Result);
             Assert.Equal("http://a.test", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
             Assert.Equal("PUT", Client.SendAsync(preflight).Result.Headers.GetValues("Access-Control-Allow-Methods").Single());
         }
 
         [Fact]
-        public void AuthorizeGivesATokenForBasicAndANewOneForBearer() => Assert.Equal(HttpStatusCode.OK, Get("authorize", "Authorization", Bearer()).StatusCode);
+        public void AuthorizeGivesATokenForBasicAndANewOneForBearer() => Assert.StartsWith("200 ey", Call("authorize", Bearer()));
 
         [Fact]
         public void AuthorizeRefusesAndAnswersErrorsAsJson()
         {
             var bearer = Bearer();
-            var error = Get("authorize", Basic("admin:admin123", "Missing"));
+            bearer[1] = bearer[1].Remove(bearer[1].Length - 2) + "xx";
 
-            Assert.All(new[]
-            {
-                Get("authorize"),
-                Get("authorize", "Authorization", "Digest x"),
-                Get("authorize", Basic("admin:wrong")),
-                Get("authorize", Basic("admin:admin123").Skip(2).ToArray()),
-                Get("authorize", "Authorization", bearer.Remove(bearer.Length - 2) + "xx")
-            }, response => Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode));
-            Assert.Equal(HttpStatusCode.InternalServerError, error.StatusCode);
-            Assert.Contains("Missing", (string)JObject.Parse(Text(error))["message"]);
+            Assert.All(new[] { new string[0], new[] { "Authorization", "Digest x" }, Basic("admin:wrong"), Basic("admin:admin123").Skip(2).ToArray(), bearer },
+                headers => Assert.StartsWith("401", Call("authorize", headers)));
+            Assert.Matches("^500 {\\s*\"message\": \"The database 'Missing'", Call("authorize", Basic("admin:admin123", "Missing")));
         }
 
         [Fact]
@@ -114,9 +112,9 @@ namespace act.web.api.tests
         {
             var bearer = Bearer();
 
-            Assert.True(int.Parse(Text(Get("api/cache-refresh", "Authorization", bearer))) >= 1);
-            Assert.Equal(HttpStatusCode.Unauthorized, Get("authorize", "Authorization", bearer).StatusCode);
-            Assert.Equal(HttpStatusCode.Unauthorized, Get("api/cache-refresh").StatusCode);
+            Assert.Matches("^200 [1-9]", Call("api/cache-refresh", bearer));
+            Assert.StartsWith("401", Call("authorize", bearer));
+            Assert.StartsWith("401", Call("api/cache-refresh"));
         }
 
         [Fact]
@@ -124,10 +122,10 @@ namespace act.web.api.tests
         {
             var bearer = Bearer("alice:wonderland");
 
-            Assert.Equal(HttpStatusCode.Unauthorized, Get("api/probe").StatusCode);
-            Assert.Equal("true", Text(Get("api/probe", "Authorization", bearer)));
+            Assert.StartsWith("401", Call("api/probe"));
+            Assert.Equal("200 true", Call("api/probe", bearer));
             // 3 calls a minute: one of the next 6 is refused, even across a minute's turn.
-            Assert.Contains((HttpStatusCode)429, Enumerable.Range(0, 6).Select(i => Get("api/probe", "Authorization", bearer).StatusCode));
+            Assert.Contains(Enumerable.Range(0, 6).Select(i => Call("api/probe", bearer)), reply => reply.StartsWith("429"));
         }
 
         [Fact]
@@ -142,22 +140,21 @@ namespace act.web.api.tests
         [Fact]
         public void DocsDescribeTheControllers()
         {
-            var paths = JObject.Parse(Text(Get("swagger/docs/v1")))["paths"];
+            var paths = JObject.Parse(Call("swagger/docs/v1").Substring(4))["paths"];
 
             Assert.Equal("Tells whether the framework instance reached the action.", (string)paths["/api/Probe"]["get"]["summary"]);
             Assert.Equal("Probe_Get", (string)paths["/api/Probe"]["get"]["operationId"]);
             Assert.Equal("Probe_Get_id", (string)paths["/api/Probe/{id}"]["get"]["operationId"]);
-            Assert.Equal(HttpStatusCode.NotFound, Get("swagger/docs/v2").StatusCode);
+            Assert.StartsWith("404", Call("swagger/docs/v2"));
         }
 
         [Fact]
         public void CompressesRepliesAtTheThresholdThatTheClientAccepts()
         {
-            var plain = Get("swagger/docs/v1", "Accept-Encoding", "br");
             var gzip = Get("swagger/docs/v1", "Accept-Encoding", "br, gzip").Content;
 
-            Assert.Empty(plain.Content.Headers.ContentEncoding);
-            Assert.Equal(Text(plain), new StreamReader(new GZipStream(gzip.ReadAsStreamAsync().Result, CompressionMode.Decompress)).ReadToEnd());
+            Assert.Equal("gzip", gzip.Headers.ContentEncoding.Single());
+            Assert.Equal(Call("swagger/docs/v1", "Accept-Encoding", "br").Substring(4), new StreamReader(new GZipStream(gzip.ReadAsStreamAsync().Result, CompressionMode.Decompress)).ReadToEnd());
             Assert.Empty(Get("api/nothing", "Accept-Encoding", "gzip").Content.Headers.ContentEncoding);
         }
 

@@ -23,7 +23,6 @@ namespace act.web.api.Security
         private readonly IActInstanceProvider provider;
         private readonly IActAuthenticator authenticator;
         private readonly IRateLimitService rateLimit;
-        private readonly ILog log;
 
         public SecureMessageAttribute(IJsonWebTokenParser parser, IActInstanceProvider provider, IActAuthenticator authenticator, IRateLimitService rateLimit, ILog log)
         {
@@ -31,7 +30,6 @@ namespace act.web.api.Security
             this.provider = provider;
             this.authenticator = authenticator;
             this.rateLimit = rateLimit;
-            this.log = log;
         }
 
         public override async Task OnActionExecutingAsync(HttpActionContext actionContext, CancellationToken cancellationToken)
@@ -49,7 +47,6 @@ namespace act.web.api.Security
 
             if (!await rateLimit.IsAllowedAsync(claims.Database, claims.UserName))
             {
-                log.Info($"Rate limit reached for '{claims.UserName}' of '{claims.Database}'");
                 actionContext.Response = request.CreateResponse((HttpStatusCode)429);
             }
         }

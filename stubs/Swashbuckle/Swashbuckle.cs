@@ -1,5 +1,5 @@
 // Stand-in for the API docs of Swashbuckle.Core, not served here: swagger/docs/{apiVersion} is a
-// Swagger 2.0 document of what Web API's ApiExplorer describes, in the Swagger model below.
+// Swagger 2.0 document of what Web API's ApiExplorer describes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -59,9 +59,8 @@ namespace Swashbuckle.Application
             var definitions = new Dictionary<string, Schema>();
             var paths = new Dictionary<string, Dictionary<string, Operation>>();
 
-            foreach (var group in Config.Services.GetApiExplorer().ApiDescriptions.GroupBy(d => "/" + d.RelativePath.Split('?')[0] + " " + d.HttpMethod.Method.ToLowerInvariant()))
+            foreach (var group in Config.Services.GetApiExplorer().ApiDescriptions.GroupBy(d => new { Path = "/" + d.RelativePath.Split('?')[0], Verb = d.HttpMethod.Method.ToLowerInvariant() }))
             {
-                var path = group.Key.Split(' ')[0];
                 var description = group.Count() > 1 ? conflictResolver(group) : group.First();
                 var operation = new Operation
                 {
@@ -70,7 +69,7 @@ namespace Swashbuckle.Application
                     parameters = description.ParameterDescriptions.Select(p => new Parameter
                     {
                         name = p.Name,
-                        @in = p.Source == ApiParameterSource.FromBody ? "body" : path.Contains("{" + p.Name + "}") ? "path" : "query",
+                        @in = p.Source == ApiParameterSource.FromBody ? "body" : group.Key.Path.Contains("{" + p.Name + "}") ? "path" : "query",
                         required = !p.ParameterDescriptor.IsOptional,
                         type = TypeName(p.ParameterDescriptor.ParameterType),
                         schema = TypeName(p.ParameterDescriptor.ParameterType) == null ? Reference(p.ParameterDescriptor.ParameterType, definitions) : null
@@ -79,28 +78,21 @@ namespace Swashbuckle.Application
                 };
 
                 operationFilters.ForEach(filter => filter.Apply(operation, description));
-
-                paths[path] = paths.ContainsKey(path) ? paths[path] : new Dictionary<string, Operation>();
-                paths[path][group.Key.Split(' ')[1]] = operation;
+                paths[group.Key.Path] = paths.ContainsKey(group.Key.Path) ? paths[group.Key.Path] : new Dictionary<string, Operation>();
+                paths[group.Key.Path][group.Key.Verb] = operation;
             }
 
-            var document = new { swagger = "2.0", info = new { version, title }, paths, definitions };
-            var json = JsonConvert.SerializeObject(document, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+            var json = JsonConvert.SerializeObject(new { swagger = "2.0", info = new { version, title }, paths, definitions }, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
 
             return Task.FromResult(new HttpResponseMessage { Content = new StringContent(json, null, "application/json") });
         }
 
         private string Summary(ReflectedHttpActionDescriptor action)
         {
-            if (action == null || xmlComments == null)
-            {
-                return null;
-            }
+            var parameters = string.Join(",", action?.MethodInfo.GetParameters().Select(p => p.ParameterType.FullName) ?? new string[0]);
+            var member = $"M:{action?.MethodInfo.DeclaringType.FullName}.{action?.MethodInfo.Name}" + (parameters == "" ? "" : $"({parameters})");
 
-            var parameters = string.Join(",", action.MethodInfo.GetParameters().Select(p => p.ParameterType.FullName));
-            var member = $"M:{action.MethodInfo.DeclaringType.FullName}.{action.MethodInfo.Name}" + (parameters == "" ? "" : $"({parameters})");
-
-            return xmlComments.Value.CreateNavigator().SelectSingleNode($"//member[@name='{member.Replace('+', '.')}']/summary")?.Value.Trim();
+            return xmlComments?.Value.CreateNavigator().SelectSingleNode($"//member[@name='{member.Replace('+', '.')}']/summary")?.Value.Trim();
         }
 
         private Schema Reference(Type type, IDictionary<string, Schema> definitions)

@@ -21,14 +21,12 @@ namespace act.web.api.Internal.Handlers
         protected readonly IJsonWebTokenParser Parser;
         protected readonly IActInstanceProvider Provider;
         private readonly IActAuthenticator authenticator;
-        private readonly ILog log;
 
         public AuthMessageHandler(IJsonWebTokenParser parser, IActInstanceProvider provider, IActAuthenticator authenticator, ILog log)
         {
             Parser = parser;
             Provider = provider;
             this.authenticator = authenticator;
-            this.log = log;
         }
 
         /// <summary>
@@ -61,11 +59,6 @@ namespace act.web.api.Internal.Handlers
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             var claims = Authenticate(request, Parser, Provider, authenticator);
-
-            if (claims == null)
-            {
-                log.Info($"{request.RequestUri.AbsolutePath} refused: no valid credentials or token");
-            }
 
             return Task.FromResult(claims == null ? request.CreateResponse(HttpStatusCode.Unauthorized) : Reply(request, claims));
         }
