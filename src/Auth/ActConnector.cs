@@ -6,6 +6,7 @@ using Act.SDK.Mapping;
 using act.web.api.Models;
 using JWT;
 using JWT.Algorithms;
+using JWT.Builder;
 using JWT.Serializers;
 using log4net;
 
@@ -110,8 +111,7 @@ namespace act.web.api.Auth
         {
             try
             {
-                return new JwtDecoder(serializer, new JwtValidator(serializer, new UtcDateTimeProvider()), new JwtBase64UrlEncoder(), new HMACSHA256Algorithm())
-                    .DecodeToObject<TokenClaims>(token, key, true);
+                return JwtBuilder.Create().WithAlgorithm(new HMACSHA256Algorithm()).WithSecret(key).MustVerifySignature().Decode<TokenClaims>(token);
             }
             catch (Exception)
             {

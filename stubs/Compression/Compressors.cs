@@ -15,45 +15,48 @@ namespace System.Net.Http.Extensions.Compression.Core.Interfaces
     {
         string EncodingType { get; }
 
-        byte[] Compress(byte[] data);
-    }
-}
-
-namespace System.Net.Http.Extensions
-{
-    public abstract class Compressor : ICompressor
-    {
-        public abstract string EncodingType { get; }
-
-        protected abstract Stream CreateStream(Stream output);
-
-        public byte[] Compress(byte[] data)
-        {
-            var output = new MemoryStream();
-            using (var stream = CreateStream(output))
-            {
-                stream.Write(data, 0, data.Length);
-            }
-
-            return output.ToArray();
-        }
+        Stream CreateStream(Stream output);
     }
 }
 
 namespace System.Net.Http.Extensions.Compression.Core.Compressors
 {
-    public class GZipCompressor : Compressor
+    public class GZipCompressor : ICompressor
     {
-        public override string EncodingType => "gzip";
+        public string EncodingType => "gzip";
 
-        protected override Stream CreateStream(Stream output) => new GZipStream(output, CompressionMode.Compress);
+        public Stream CreateStream(Stream output) => new GZipStream(output, CompressionMode.Compress);
     }
 
-    public class DeflateCompressor : Compressor
+    public class DeflateCompressor : ICompressor
     {
-        public override string EncodingType => "deflate";
+        public string EncodingType => "deflate";
 
-        protected override Stream CreateStream(Stream output) => new DeflateStream(output, CompressionMode.Compress);
+        public Stream CreateStream(Stream output) => new DeflateStream(output, CompressionMode.Compress);
+    }
+}
+
+namespace System.Net.Http.Extensions
+{
+    public static class HttpContentExtensions
+    {
+        public static HttpContent Compress(this HttpContent content, byte[] body, ICompressor compressor)
+        {
+            var output = new MemoryStream();
+            using (var stream = compressor.CreateStream(output))
+            {
+                stream.Write(body, 0, body.Length);
+            }
+
+            var compressed = new ByteArrayContent(output.ToArray());
+            foreach (var header in content.Headers.Where(h => h.Key != "Content-Length"))
+            {
+                compressed.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            }
+
+            compressed.Headers.ContentEncoding.Add(compressor.EncodingType);
+            return compressed;
+        }
     }
 }
 
@@ -80,14 +83,7 @@ namespace Microsoft.AspNet.WebApi.Extensions.Compression.Server
 
             if (body?.Length >= threshold)
             {
-                var content = new ByteArrayContent(compressor.Compress(body));
-                foreach (var header in response.Content.Headers.Where(h => h.Key != "Content-Length"))
-                {
-                    content.Headers.TryAddWithoutValidation(header.Key, header.Value);
-                }
-
-                content.Headers.ContentEncoding.Add(compressor.EncodingType);
-                response.Content = content;
+                response.Content = response.Content.Compress(body, compressor);
             }
 
             return response;

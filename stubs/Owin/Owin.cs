@@ -20,7 +20,7 @@ namespace Microsoft.Owin
         public HttpListenerRequest Request;
         public HttpListenerResponse Response;
 
-        /// <summary>The served URL's path that the request came under, such as /act.web.api.</summary>
+        /// <summary>The served URL's path, such as /act.web.api.</summary>
         public string PathBase;
     }
 }
@@ -82,16 +82,15 @@ namespace Owin
 
                 using (var response = await new HttpMessageInvoker(server, false).SendAsync(request, CancellationToken.None))
                 {
-                    var body = response.Content == null ? new byte[0] : await response.Content.ReadAsByteArrayAsync();
-                    var headers = response.Content == null ? response.Headers : response.Headers.Concat(response.Content.Headers);
+                    var content = response.Content ?? new ByteArrayContent(new byte[0]);
                     context.Response.StatusCode = (int)response.StatusCode;
-                    foreach (var header in headers.Where(h => h.Key != "Content-Length"))
+                    context.Response.ContentLength64 = (await content.ReadAsByteArrayAsync()).Length;
+                    foreach (var header in response.Headers.Concat(content.Headers).Where(h => h.Key != "Content-Length"))
                     {
                         context.Response.AddHeader(header.Key, string.Join(", ", header.Value));
                     }
 
-                    context.Response.ContentLength64 = body.Length;
-                    await context.Response.OutputStream.WriteAsync(body, 0, body.Length);
+                    await content.CopyToAsync(context.Response.OutputStream);
                 }
             });
         }

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace RateLimit
 {
@@ -22,7 +23,7 @@ namespace RateLimit
             listener.Prefixes.Add(url);
             listener.Start();
 
-            new Thread(() =>
+            Task.Run(() =>
             {
                 while (true)
                 {
@@ -32,7 +33,7 @@ namespace RateLimit
                     context.Response.StatusCode = calls[caller] > limit ? 429 : 200;
                     context.Response.Close();
                 }
-            }) { IsBackground = true }.Start();
+            });
 
             return listener;
         }

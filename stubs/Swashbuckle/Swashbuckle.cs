@@ -73,8 +73,7 @@ namespace Swashbuckle.Application
                         required = !p.ParameterDescriptor.IsOptional,
                         type = TypeName(p.ParameterDescriptor.ParameterType),
                         schema = TypeName(p.ParameterDescriptor.ParameterType) == null ? Reference(p.ParameterDescriptor.ParameterType, definitions) : null
-                    }).ToList(),
-                    responses = new Dictionary<string, Schema> { ["200"] = new Schema { description = "OK" } }
+                    }).ToList()
                 };
 
                 operationFilters.ForEach(filter => filter.Apply(operation, description));
@@ -124,7 +123,6 @@ namespace Swashbuckle.Swagger
     {
         public string operationId, summary;
         public IList<Parameter> parameters;
-        public IDictionary<string, Schema> responses;
     }
 
     public class Parameter
@@ -138,6 +136,6 @@ namespace Swashbuckle.Swagger
     {
         [JsonProperty("$ref")]
         public string @ref;
-        public string type, description;
+        public string type;
     }
 }
