@@ -25,40 +25,32 @@ namespace act.web.api.tests
         public int Get(int id) => id;
     }
 
-    /// <summary>The service started as mono-service starts it, and the rate-limit stand-in App.config names.</summary>
-    public class Service : ActWebApiService, IDisposable
+    public class Service : ActWebApiService
     {
-        public readonly string Url;
-        private readonly HttpListener rateLimit = RateLimit.Program.Start("http://localhost:18931/", 3);
+        public Service(int port) => OnStart(new[] { port.ToString() });
+    }
 
-        public Service()
+    public class ServiceTests
+    {
+        private static readonly HttpClient Client = new HttpClient();
+        private static readonly HttpListener RateLimitStandIn = RateLimit.Program.Start("http://localhost:18931/", 3);
+        private static readonly string Url = Start();
+
+        /// <summary>The service on a free port, with the rate-limit stand-in that App.config names.</summary>
+        private static string Start()
         {
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             var port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            OnStart(new[] { port.ToString() });
-            Url = $"http://localhost:{port}/act.web.api/";
+            new Service(port);
+            return $"http://localhost:{port}/act.web.api/";
         }
-
-        public void Dispose()
-        {
-            OnStop();
-            rateLimit.Close();
-        }
-    }
-
-    public class ServiceTests : IClassFixture<Service>
-    {
-        private static readonly HttpClient Client = new HttpClient();
-        private readonly string url;
-
-        public ServiceTests(Service service) => url = service.Url;
 
         /// <summary>A GET with the headers given as name, value pairs.</summary>
         private HttpRequestMessage Request(string path, params string[] headers)
         {
-            var request = new HttpRequestMessage(HttpMethod.Get, url + path);
+            var request = new HttpRequestMessage(HttpMethod.Get, Url + path);
             for (var i = 0; i < headers.Length; i += 2)
             {
                 request.Headers.Add(headers[i], headers[i + 1]);
@@ -132,7 +124,7 @@ namespace act.web.api.tests
         public void BatchAnswersEachPart()
         {
             var batch = new MultipartContent("mixed") { new HttpMessageContent(Request("authorize", Basic("admin:admin123"))), new HttpMessageContent(Request("authorize")) };
-            var parts = Client.PostAsync(url + "api/$batch", batch).Result.Content.ReadAsMultipartAsync().Result.Contents;
+            var parts = Client.PostAsync(Url + "api/$batch", batch).Result.Content.ReadAsMultipartAsync().Result.Contents;
 
             Assert.Equal(new[] { HttpStatusCode.OK, HttpStatusCode.Unauthorized }, parts.Select(part => part.ReadAsHttpResponseMessageAsync().Result.StatusCode).ToArray());
         }

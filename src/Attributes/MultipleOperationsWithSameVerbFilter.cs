@@ -5,10 +5,7 @@ using Swashbuckle.Swagger;
 
 namespace act.web.api.Attributes
 {
-    /// <summary>
-    /// Keeps operation ids distinct where a controller has several actions on one verb, by appending
-    /// the operation's parameter names to its id.
-    /// </summary>
+    /// <summary>Where a controller has several actions on one verb, appends parameter names to the ids.</summary>
     public class MultipleOperationsWithSameVerbFilter : IOperationFilter
     {
         public void Apply(Operation operation, ApiDescription apiDescription)

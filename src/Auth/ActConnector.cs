@@ -89,7 +89,6 @@ namespace act.web.api.Auth
         TokenClaims Parse(string token);
     }
 
-    /// <summary>Signs and checks bearer tokens with HS256 and the bearer key.</summary>
     public class JsonWebTokenParser : IJsonWebTokenParser
     {
         private readonly string key;

@@ -11,10 +11,7 @@ using log4net;
 
 namespace act.web.api.Security
 {
-    /// <summary>
-    /// The global filter: before any action the caller is authenticated (else 401), its framework
-    /// instance goes into the request's properties, and the rate limit is asked (else 429).
-    /// </summary>
+    /// <summary>Authenticates the caller of any action (else 401) and asks the rate limit (else 429).</summary>
     public class SecureMessageAttribute : ActionFilterAttribute
     {
         public const string ActFrameworkProperty = "ActFramework";

@@ -20,7 +20,7 @@ namespace Microsoft.Owin
         public HttpListenerRequest Request;
         public HttpListenerResponse Response;
 
-        /// <summary>The served URL's path, such as /act.web.api.</summary>
+        /// <summary>The served URLs' path, such as /act.web.api.</summary>
         public string PathBase;
     }
 }
@@ -117,17 +117,13 @@ namespace Microsoft.Owin.Hosting
             options.Urls.ForEach(url => listener.Prefixes.Add(url.TrimEnd('/') + "/"));
             listener.Start();
 
-            var paths = options.Urls.Select(url => new Uri(url).AbsolutePath.TrimEnd('/')).ToList();
-            Task.Run(async () =>
+            var pathBase = new Uri(options.Urls[0]).AbsolutePath.TrimEnd('/');
+            Task.Run(() =>
             {
-                while (listener.IsListening)
+                while (true)
                 {
-                    var context = await listener.GetContextAsync().ContinueWith(task => task.IsFaulted ? null : task.Result);
-                    if (context != null)
-                    {
-                        var path = context.Request.Url.AbsolutePath;
-                        middleware.Serve(new OwinContext { Request = context.Request, Response = context.Response, PathBase = paths.First(p => path.StartsWith(p, StringComparison.OrdinalIgnoreCase)) });
-                    }
+                    var context = listener.GetContext();
+                    middleware.Serve(new OwinContext { Request = context.Request, Response = context.Response, PathBase = pathBase });
                 }
             });
 

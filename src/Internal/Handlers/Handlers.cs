@@ -15,7 +15,6 @@ using log4net;
 
 namespace act.web.api.Internal.Handlers
 {
-    /// <summary>The authorize route: a new bearer token for the authenticated caller's session.</summary>
     public class AuthMessageHandler : HttpMessageHandler
     {
         protected readonly IJsonWebTokenParser Parser;
@@ -69,10 +68,7 @@ namespace act.web.api.Internal.Handlers
         }
     }
 
-    /// <summary>
-    /// The cache-refresh route: drops the sessions held for the caller's database, so that later
-    /// logons read it afresh, and answers how many were dropped.
-    /// </summary>
+    /// <summary>Drops the sessions of the caller's database, so that logons read it afresh.</summary>
     public class CacheMessageHandler : AuthMessageHandler
     {
         public CacheMessageHandler(IJsonWebTokenParser parser, IActInstanceProvider provider, IActAuthenticator authenticator, ILog log)
@@ -94,10 +90,7 @@ namespace act.web.api.Internal.Handlers
         }
     }
 
-    /// <summary>
-    /// Logs an exception that escapes a handler or an action and answers its message as JSON: 401
-    /// where the framework refused a logon, else 500.
-    /// </summary>
+    /// <summary>Logs an escaped exception and answers its message: 401 for a refused logon, else 500.</summary>
     public class ActFrameworkExceptionHandler : IExceptionHandler
     {
         private readonly ILog log;
