@@ -33,10 +33,9 @@ namespace act.web.api.tests
     public class ServiceTests
     {
         private static readonly HttpClient Client = new HttpClient();
-        private static readonly HttpListener RateLimitStandIn = RateLimit.Program.Start("http://localhost:18931/", 3);
+        private static readonly HttpListener RateLimitStandIn = RateLimit.Program.Start("http://localhost:18931/", 3); // App.config names it
         private static readonly string Url = Start();
 
-        /// <summary>The service on a free port, with the rate-limit stand-in that App.config names.</summary>
         private static string Start()
         {
             var free = new TcpListener(IPAddress.Loopback, 0);

@@ -14,16 +14,15 @@ namespace act.web.api.Auth
 {
     public interface IActAuthenticator
     {
-        /// <summary>Logs on in a new session; the framework's exception passes on when it refuses.</summary>
         TokenClaims Logon(string userName, string password, string database);
     }
 
     public interface IActInstanceProvider
     {
-        /// <summary>The framework instance of the claims' session, or null once it is gone.</summary>
+        /// <summary>Null once the session is gone.</summary>
         ActFramework GetInstance(TokenClaims claims);
 
-        /// <summary>Drops and logs off the sessions of the database, and returns how many.</summary>
+        /// <summary>Drops and logs off the database's sessions, and returns how many.</summary>
         int Refresh(string database);
     }
 
@@ -85,7 +84,7 @@ namespace act.web.api.Auth
     {
         string Create(TokenClaims claims);
 
-        /// <summary>The token's claims, or null when it is malformed or its signature fails.</summary>
+        /// <summary>Null when the token is malformed or its signature fails.</summary>
         TokenClaims Parse(string token);
     }
 

@@ -62,7 +62,6 @@ namespace System.Net.Http.Extensions
 
 namespace Microsoft.AspNet.WebApi.Extensions.Compression.Server
 {
-    /// <summary>Compresses a reply of at least the threshold with the first compressor that Accept-Encoding names.</summary>
     public class ServerCompressionHandler : DelegatingHandler
     {
         private readonly int threshold;

@@ -35,24 +35,21 @@ namespace act.web.api.Internal.Handlers
         /// </summary>
         public static TokenClaims Authenticate(HttpRequestMessage request, IJsonWebTokenParser parser, IActInstanceProvider provider, IActAuthenticator authenticator)
         {
-            var authorization = request.Headers.Authorization;
+            var scheme = request.Headers.Authorization?.Scheme.ToLowerInvariant();
+            var parameter = request.Headers.Authorization?.Parameter ?? "";
 
-            if (authorization?.Scheme.Equals("Bearer", StringComparison.OrdinalIgnoreCase) == true)
+            if (scheme == "bearer")
             {
-                var claims = parser.Parse(authorization.Parameter);
+                var claims = parser.Parse(parameter);
 
                 return claims != null && provider.GetInstance(claims) != null ? claims : null;
             }
 
-            if (authorization?.Scheme.Equals("Basic", StringComparison.OrdinalIgnoreCase) != true
-                || !request.Headers.TryGetValues("Act-Database-Name", out var databases))
-            {
-                return null;
-            }
+            var credentials = Encoding.UTF8.GetString(Convert.FromBase64String(scheme == "basic" ? parameter : "")).Split(new[] { ':' }, 2);
 
-            var credentials = Encoding.UTF8.GetString(Convert.FromBase64String(authorization.Parameter ?? "")).Split(new[] { ':' }, 2);
-
-            return credentials.Length < 2 ? null : authenticator.Logon(credentials[0], credentials[1], databases.First());
+            return credentials.Length == 2 && request.Headers.TryGetValues("Act-Database-Name", out var databases)
+                ? authenticator.Logon(credentials[0], credentials[1], databases.First())
+                : null;
         }
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
