@@ -19,7 +19,7 @@ namespace act.web.api.tests
 {
     public class ProbeController : ApiController
     {
-        /// <summary>Tells whether the framework instance reached the action.</summary>
+        /// <summary>Whether the instance reached the action.</summary>
         public bool Get() => Request.Properties[SecureMessageAttribute.ActFrameworkProperty] is ActFramework;
 
         public int Get(int id) => id;
@@ -133,7 +133,7 @@ namespace act.web.api.tests
         {
             var paths = JObject.Parse(Call("swagger/docs/v1").Substring(4))["paths"];
 
-            Assert.Equal("Tells whether the framework instance reached the action.", (string)paths["/api/Probe"]["get"]["summary"]);
+            Assert.Equal("Whether the instance reached the action.", (string)paths["/api/Probe"]["get"]["summary"]);
             Assert.Equal("Probe_Get", (string)paths["/api/Probe"]["get"]["operationId"]);
             Assert.Equal("Probe_Get_id", (string)paths["/api/Probe/{id}"]["get"]["operationId"]);
             Assert.StartsWith("404", Call("swagger/docs/v2"));

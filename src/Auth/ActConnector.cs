@@ -29,7 +29,7 @@ namespace act.web.api.Auth
     public class ActConnector : IActInstanceProvider, IActAuthenticator
     {
         private readonly ILog log;
-        private readonly ConcurrentDictionary<Guid, Tuple<string, ActFramework>> sessions = new ConcurrentDictionary<Guid, Tuple<string, ActFramework>>();
+        private readonly ConcurrentDictionary<Guid, ActFramework> sessions = new ConcurrentDictionary<Guid, ActFramework>();
 
         public ActConnector(INeededMapProvider neededMapProvider, ILog log)
         {
@@ -51,7 +51,7 @@ namespace act.web.api.Auth
             }
 
             var claims = new TokenClaims { Database = database, UserName = userName, SessionId = Guid.NewGuid() };
-            sessions[claims.SessionId] = Tuple.Create(database, framework);
+            sessions[claims.SessionId] = framework;
             log.Info($"'{userName}' logged on to '{database}'");
 
             return claims;
@@ -59,18 +59,18 @@ namespace act.web.api.Auth
 
         public ActFramework GetInstance(TokenClaims claims)
         {
-            return sessions.TryGetValue(claims.SessionId, out var session) && session.Item1 == claims.Database ? session.Item2 : null;
+            return sessions.TryGetValue(claims.SessionId, out var framework) ? framework : null;
         }
 
         public int Refresh(string database)
         {
             var dropped = 0;
 
-            foreach (var id in sessions.Where(s => s.Value.Item1 == database).Select(s => s.Key))
+            foreach (var id in sessions.Where(s => s.Value.DatabaseName == database).Select(s => s.Key))
             {
-                if (sessions.TryRemove(id, out var session))
+                if (sessions.TryRemove(id, out var framework))
                 {
-                    session.Item2.LogOff();
+                    framework.LogOff();
                     dropped++;
                 }
             }

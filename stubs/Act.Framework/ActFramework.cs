@@ -11,7 +11,7 @@ namespace Act.Framework
     {
         private static readonly ResourceManager Messages = new ResourceManager("Act.Framework.Main", typeof(ActFramework).Assembly);
 
-        public bool IsLoggedOn { get; private set; }
+        public string DatabaseName { get; private set; }
 
         public void LogOn(string userName, string password, string databaseName)
         {
@@ -21,16 +21,17 @@ namespace Act.Framework
                 throw new FileNotFoundException(string.Format(Messages.GetString("DatabaseNotFound"), databaseName));
             }
 
-            IsLoggedOn = File.ReadAllLines(file).Contains(userName + ":" + password);
-            if (!IsLoggedOn)
+            if (!File.ReadAllLines(file).Contains(userName + ":" + password))
             {
                 throw new UnauthorizedAccessException(Messages.GetString("InvalidLogon"));
             }
+
+            DatabaseName = databaseName;
         }
 
         public void LogOff()
         {
-            IsLoggedOn = false;
+            DatabaseName = null;
         }
     }
 }

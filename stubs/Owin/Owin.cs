@@ -46,20 +46,19 @@ namespace Owin
         {
             return app.Use((context, next) =>
             {
-                var request = context.Request;
-                if (request.Headers["Origin"] == null)
+                var headers = context.Request.Headers;
+                if (headers["Origin"] != null)
+                {
+                    context.Response.AddHeader("Access-Control-Allow-Origin", headers["Origin"]);
+                }
+
+                if (headers["Origin"] == null || context.Request.HttpMethod != "OPTIONS" || headers["Access-Control-Request-Method"] == null)
                 {
                     return next();
                 }
 
-                context.Response.AddHeader("Access-Control-Allow-Origin", request.Headers["Origin"]);
-                if (request.HttpMethod != "OPTIONS" || request.Headers["Access-Control-Request-Method"] == null)
-                {
-                    return next();
-                }
-
-                context.Response.AddHeader("Access-Control-Allow-Methods", request.Headers["Access-Control-Request-Method"]);
-                context.Response.AddHeader("Access-Control-Allow-Headers", request.Headers["Access-Control-Request-Headers"] ?? "");
+                context.Response.AddHeader("Access-Control-Allow-Methods", headers["Access-Control-Request-Method"]);
+                context.Response.AddHeader("Access-Control-Allow-Headers", headers["Access-Control-Request-Headers"] ?? "");
                 return Task.CompletedTask;
             });
         }

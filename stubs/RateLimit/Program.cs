@@ -28,7 +28,7 @@ namespace RateLimit
                 while (true)
                 {
                     var context = listener.GetContext();
-                    var caller = DateTime.UtcNow.ToString("HH:mm ") + context.Request.QueryString["caller"];
+                    var caller = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm ") + context.Request.QueryString["caller"];
                     calls[caller] = calls.TryGetValue(caller, out var count) ? count + 1 : 1;
                     context.Response.StatusCode = calls[caller] > limit ? 429 : 200;
                     context.Response.Close();

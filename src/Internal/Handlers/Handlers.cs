@@ -88,7 +88,7 @@ namespace act.web.api.Internal.Handlers
     }
 
     /// <summary>Logs an escaped exception and answers its message: 401 for a refused logon, else 500.</summary>
-    public class ActFrameworkExceptionHandler : IExceptionHandler
+    public class ActFrameworkExceptionHandler : ExceptionHandler
     {
         private readonly ILog log;
 
@@ -97,14 +97,12 @@ namespace act.web.api.Internal.Handlers
             this.log = log;
         }
 
-        public Task HandleAsync(ExceptionHandlerContext context, CancellationToken cancellationToken)
+        public override void Handle(ExceptionHandlerContext context)
         {
             var status = context.Exception is UnauthorizedAccessException ? HttpStatusCode.Unauthorized : HttpStatusCode.InternalServerError;
 
-            log.Error($"{context.Request.Method} {context.Request.RequestUri} failed", context.Exception);
+            log.Error(context.Request.RequestUri, context.Exception);
             context.Result = new ResponseMessageResult(context.Request.CreateResponse(status, new { message = context.Exception.Message }));
-
-            return Task.CompletedTask;
         }
     }
 }
