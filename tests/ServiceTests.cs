@@ -27,24 +27,25 @@ namespace act.web.api.tests
 
     public class Service : ActWebApiService
     {
-        public Service(int port) => OnStart(new[] { port.ToString() });
+        public readonly string Url;
+
+        /// <summary>Starts as mono-service starts it, on a free port.</summary>
+        public Service()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            var port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            OnStart(new[] { port.ToString() });
+            Url = $"http://localhost:{port}/act.web.api/";
+        }
     }
 
     public class ServiceTests
     {
         private static readonly HttpClient Client = new HttpClient();
         private static readonly HttpListener RateLimitStandIn = RateLimit.Program.Start("http://localhost:18931/", 3); // App.config names it
-        private static readonly string Url = Start();
-
-        private static string Start()
-        {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            var port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            new Service(port);
-            return $"http://localhost:{port}/act.web.api/";
-        }
+        private static readonly string Url = new Service().Url;
 
         /// <summary>A GET with the headers given as name, value pairs.</summary>
         private HttpRequestMessage Request(string path, params string[] headers)

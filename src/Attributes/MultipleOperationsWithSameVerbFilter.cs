@@ -5,7 +5,7 @@ using Swashbuckle.Swagger;
 
 namespace act.web.api.Attributes
 {
-    /// <summary>Where a controller has several actions on one verb, appends parameter names to the ids.</summary>
+    /// <summary>Appends parameter names to the ids where a controller has several actions on one verb.</summary>
     public class MultipleOperationsWithSameVerbFilter : IOperationFilter
     {
         public void Apply(Operation operation, ApiDescription apiDescription)

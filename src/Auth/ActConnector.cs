@@ -91,7 +91,6 @@ namespace act.web.api.Auth
     public class JsonWebTokenParser : IJsonWebTokenParser
     {
         private readonly string key;
-        private readonly IJsonSerializer serializer = new JsonNetSerializer();
 
         public JsonWebTokenParser(string key)
         {
@@ -102,7 +101,7 @@ namespace act.web.api.Auth
         {
             claims.IssuedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
-            return new JwtEncoder(new HMACSHA256Algorithm(), serializer, new JwtBase64UrlEncoder()).Encode(claims, key);
+            return new JwtEncoder(new HMACSHA256Algorithm(), new JsonNetSerializer(), new JwtBase64UrlEncoder()).Encode(claims, key);
         }
 
         public TokenClaims Parse(string token)

@@ -10,7 +10,7 @@ namespace act.web.api.Models
 
         public Guid SessionId { get; set; }
 
-        /// <summary>Seconds since 1970-01-01 UTC.</summary>
+        /// <summary>Unix seconds.</summary>
         public long IssuedAt { get; set; }
     }
 }

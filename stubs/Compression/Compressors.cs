@@ -76,8 +76,7 @@ namespace Microsoft.AspNet.WebApi.Extensions.Compression.Server
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             var response = await base.SendAsync(request, cancellationToken);
-            var accepted = request.Headers.AcceptEncoding.Where(e => e.Quality != 0).Select(e => e.Value.ToLowerInvariant()).ToList();
-            var compressor = compressors.FirstOrDefault(c => accepted.Contains(c.EncodingType));
+            var compressor = compressors.FirstOrDefault(c => request.Headers.AcceptEncoding.Any(e => e.Value == c.EncodingType && e.Quality != 0));
             var body = compressor == null || response.Content == null ? null : await response.Content.ReadAsByteArrayAsync();
 
             if (body?.Length >= threshold)

@@ -68,12 +68,12 @@ namespace Owin
             return app.Use(async (context, next) =>
             {
                 var request = new HttpRequestMessage(new HttpMethod(context.Request.HttpMethod), context.Request.Url);
-                request.Content = context.Request.HasEntityBody ? new StreamContent(context.Request.InputStream) : null;
+                request.Content = new StreamContent(context.Request.InputStream);
                 foreach (var name in context.Request.Headers.AllKeys)
                 {
                     if (!request.Headers.TryAddWithoutValidation(name, context.Request.Headers.GetValues(name)))
                     {
-                        request.Content?.Headers.TryAddWithoutValidation(name, context.Request.Headers.GetValues(name));
+                        request.Content.Headers.TryAddWithoutValidation(name, context.Request.Headers.GetValues(name));
                     }
                 }
 
