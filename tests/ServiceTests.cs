@@ -29,7 +29,6 @@ namespace act.web.api.tests
     {
         public readonly string Url;
 
-        /// <summary>Starts as mono-service starts it, on a free port.</summary>
         public Service()
         {
             var free = new TcpListener(IPAddress.Loopback, 0);
@@ -47,7 +46,7 @@ namespace act.web.api.tests
         private static readonly HttpListener RateLimitStandIn = RateLimit.Program.Start("http://localhost:18931/", 3); // App.config names it
         private static readonly string Url = new Service().Url;
 
-        /// <summary>A GET with the headers given as name, value pairs.</summary>
+        /// <summary>A GET with headers as name, value pairs.</summary>
         private HttpRequestMessage Request(string path, params string[] headers)
         {
             var request = new HttpRequestMessage(HttpMethod.Get, Url + path);
@@ -61,7 +60,7 @@ namespace act.web.api.tests
 
         private HttpResponseMessage Get(string path, params string[] headers) => Client.SendAsync(Request(path, headers)).Result;
 
-        /// <summary>The reply's status code and body, as "401 {...}".</summary>
+        /// <summary>Status and body, as "401 {...}".</summary>
         private string Call(string path, params string[] headers)
         {
             var response = Get(path, headers);

@@ -75,7 +75,6 @@ namespace act.web.api.Auth
                 }
             }
 
-            log.Info($"Cache of '{database}' refreshed: {dropped} sessions dropped");
             return dropped;
         }
     }

@@ -1,6 +1,5 @@
 namespace act.web.api.Services
 {
-    // Registered for the hosted API; no line calls a member of them yet.
     public interface IAccessorService { }
     public class AccessorService : IAccessorService { }
     public interface IActivityService { }

@@ -1,5 +1,4 @@
-// Stand-in for the WebApi compression packages (System.Net.Http.Extensions.Compression.Core,
-// Microsoft.AspNet.WebApi.Extensions.Compression.Server), not served here.
+// Stand-in for the WebApi compression packages, not served here.
 using System.IO;
 using System.IO.Compression;
 using System.Linq;

@@ -1,5 +1,4 @@
-// Stand-in for the OWIN self-host packages (Owin, Microsoft.Owin, Microsoft.Owin.Hosting,
-// Microsoft.Owin.Host.HttpListener, Microsoft.Owin.Cors, Microsoft.AspNet.WebApi.Owin), not served here.
+// Stand-in for the OWIN self-host, CORS and Web API middleware packages, not served here.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,8 +18,6 @@ namespace Microsoft.Owin
     {
         public HttpListenerRequest Request;
         public HttpListenerResponse Response;
-
-        /// <summary>The served URLs' path, such as /act.web.api.</summary>
         public string PathBase;
     }
 }

@@ -1,5 +1,4 @@
-// Stand-in for the hosted rate-limit service, which cannot be had here: counts each caller's calls
-// in the current minute against a limit, and answers 200 (go on) or 429 (refused).
+// Stand-in for the hosted rate-limit service: counts each caller's calls a minute against a limit.
 using System;
 using System.Collections.Generic;
 using System.Net;

@@ -1,5 +1,4 @@
-// Stand-in for the API docs of Swashbuckle.Core, not served here: swagger/docs/{apiVersion} is a
-// Swagger 2.0 document of what Web API's ApiExplorer describes.
+// Stand-in for the API docs of Swashbuckle.Core, not served here: a Swagger 2.0 document of the ApiExplorer.
 using System;
 using System.Collections.Generic;
 using System.Linq;

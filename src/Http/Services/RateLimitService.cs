@@ -9,7 +9,7 @@ namespace act.web.http.Services
         Task<bool> IsAllowedAsync(string database, string userName);
     }
 
-    /// <summary>Asks the service at the url about each call; with no url (on the premises) all may go on.</summary>
+    /// <summary>With no url (an installation on the premises) every call may go on.</summary>
     public class RateLimitService : IRateLimitService
     {
         private static readonly HttpClient Client = new HttpClient();

@@ -29,9 +29,8 @@ namespace act.web.api.Internal.Handlers
         }
 
         /// <summary>
-        /// The request's authentication, shared with the secure message filter: Basic with the
-        /// Act-Database-Name header logs on in a new session, Bearer takes a token whose session is
-        /// still held. Returns the session's claims, or null.
+        /// Shared with the secure message filter: Basic with an Act-Database-Name header logs on in a
+        /// new session, Bearer takes a token whose session is held. Returns its claims, or null.
         /// </summary>
         public static TokenClaims Authenticate(HttpRequestMessage request, IJsonWebTokenParser parser, IActInstanceProvider provider, IActAuthenticator authenticator)
         {
@@ -65,7 +64,6 @@ namespace act.web.api.Internal.Handlers
         }
     }
 
-    /// <summary>Drops the sessions of the caller's database, so that logons read it afresh.</summary>
     public class CacheMessageHandler : AuthMessageHandler
     {
         public CacheMessageHandler(IJsonWebTokenParser parser, IActInstanceProvider provider, IActAuthenticator authenticator, ILog log)
@@ -87,7 +85,7 @@ namespace act.web.api.Internal.Handlers
         }
     }
 
-    /// <summary>Logs an escaped exception and answers its message: 401 for a refused logon, else 500.</summary>
+    /// <summary>401 for a logon that the framework refused, else 500.</summary>
     public class ActFrameworkExceptionHandler : ExceptionHandler
     {
         private readonly ILog log;
