@@ -43,7 +43,7 @@ namespace act.web.api.tests
     public class ServiceTests
     {
         private static readonly HttpClient Client = new HttpClient();
-        private static readonly HttpListener RateLimitStandIn = RateLimit.Program.Start("http://localhost:18931/", 3); // App.config names it
+        private static readonly HttpListener RateLimitStandIn = RateLimit.Program.Start("http://localhost:18931/", 3);
         private static readonly string Url = new Service().Url;
 
         /// <summary>A GET with headers as name, value pairs.</summary>
