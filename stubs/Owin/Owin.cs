@@ -80,13 +80,14 @@ namespace Owin
                 {
                     var content = response.Content ?? new ByteArrayContent(new byte[0]);
                     context.Response.StatusCode = (int)response.StatusCode;
-                    context.Response.ContentLength64 = (await content.ReadAsByteArrayAsync()).Length;
+                    var body = await content.ReadAsByteArrayAsync();
+                    context.Response.ContentLength64 = body.Length;
                     foreach (var header in response.Headers.Concat(content.Headers).Where(h => h.Key != "Content-Length"))
                     {
                         context.Response.AddHeader(header.Key, string.Join(", ", header.Value));
                     }
 
-                    await content.CopyToAsync(context.Response.OutputStream);
+                    await context.Response.OutputStream.WriteAsync(body, 0, body.Length);
                 }
             });
         }
