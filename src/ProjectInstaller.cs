@@ -24,10 +24,11 @@ namespace act.web.api.hosting
         {
             base.Install(stateSaver);
 
-            var registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Program.RegistryKey, true);
-
-            // When the key cannot be opened no port is stored, and OnStart then falls back to 80.
-            registryKey?.SetValue("Port", "80");
+            using (var registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Program.RegistryKey, true))
+            {
+                // When the key cannot be opened no port is stored, and OnStart then falls back to 80.
+                registryKey?.SetValue("Port", "80");
+            }
         }
 
         /// <summary>
@@ -36,9 +37,10 @@ namespace act.web.api.hosting
         /// </summary>
         private void ServiceInstaller_AfterInstall(object sender, InstallEventArgs e)
         {
-            ServiceController serviceController = new ServiceController(nameof(ActWebApiService));
-
-            serviceController.Start();
+            using (ServiceController serviceController = new ServiceController(nameof(ActWebApiService)))
+            {
+                serviceController.Start();
+            }
         }
 
         #endregion

@@ -39,16 +39,7 @@ namespace act.web.api.Auth
         public TokenClaims Logon(string userName, string password, string database)
         {
             var framework = new ActFramework();
-
-            try
-            {
-                framework.LogOn(userName, password, database);
-            }
-            catch (Exception e)
-            {
-                log.Warn($"Logon of '{userName}' to '{database}' refused: {e.Message}");
-                throw;
-            }
+            framework.LogOn(userName, password, database);
 
             var claims = new TokenClaims { Database = database, UserName = userName, SessionId = Guid.NewGuid() };
             sessions[claims.SessionId] = framework;
