@@ -19,7 +19,7 @@ namespace act.web.api.hosting
         /// Reads an integer value from the service's own registry key. A missing key, a missing
         /// value or one that will not convert all give port 80.
         /// </summary>
-        private int GetRegistryValue(string subkey)
+        private int GetRegistryValue(string valueName)
         {
             int port = 80;
 
@@ -27,11 +27,11 @@ namespace act.web.api.hosting
             {
                 using (var registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Program.RegistryKey))
                 {
-                    var value = registryKey?.GetValue(subkey);
+                    var value = registryKey?.GetValue(valueName);
 
                     if (value != null)
                     {
-                        port = System.Convert.ToInt32(value);
+                        port = Convert.ToInt32(value);
                     }
                 }
             }
@@ -63,7 +63,7 @@ namespace act.web.api.hosting
 
             options.Urls.Add(string.Format("http://{0}:{1}/act.web.api", "localhost", port));
             options.Urls.Add(string.Format("http://{0}:{1}/act.web.api", "127.0.0.1", port));
-            options.Urls.Add(string.Format("http://{0}:{1}/act.web.api", System.Environment.MachineName, port));
+            options.Urls.Add(string.Format("http://{0}:{1}/act.web.api", Environment.MachineName, port));
 
             options.Port = port;
 
