@@ -114,14 +114,14 @@ namespace act.web.api.hosting
 
         private static void Binding(Container container)
         {
-            container.Register(() => LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod()?.DeclaringType),
+            container.Register(() => LogManager.GetLogger(MethodBase.GetCurrentMethod()?.DeclaringType),
                 Lifestyle.Singleton);
 
             container.Register<IConfigurationService>(() => new ConfigurationService(), Lifestyle.Singleton);
 
             // Transient, but the singleton connector below captures only the instance resolved
             // when it is first created.
-            container.Register<Act.SDK.Mapping.INeededMapProvider>(() => new Act.SDK.Mapping.NeededMapProvider(System.Reflection.Assembly.GetExecutingAssembly()), Lifestyle.Transient);
+            container.Register<Act.SDK.Mapping.INeededMapProvider>(() => new Act.SDK.Mapping.NeededMapProvider(Assembly.GetExecutingAssembly()), Lifestyle.Transient);
 
             container.Register<IActInstanceProvider>(() => new ActConnector(container.GetInstance<Act.SDK.Mapping.INeededMapProvider>(), container.GetInstance<ILog>()), Lifestyle.Singleton);
             // The authenticator is the same singleton connector, cast. If ActConnector did not
@@ -262,8 +262,8 @@ namespace act.web.api.hosting
         {
             // A CompressionThresholdBytes setting that parses as an integer is passed as the size
             // threshold. Otherwise the library default applies. GZip is listed before Deflate.
-            OwinServerCompressionHandler owinServerCompressionHandler = int.TryParse(ConfigurationManager.AppSettings["CompressionThresholdBytes"], out var results)
-                ? new OwinServerCompressionHandler(results, new GZipCompressor(), new DeflateCompressor()) : new OwinServerCompressionHandler(new GZipCompressor(), new DeflateCompressor());
+            OwinServerCompressionHandler owinServerCompressionHandler = int.TryParse(ConfigurationManager.AppSettings["CompressionThresholdBytes"], out var threshold)
+                ? new OwinServerCompressionHandler(threshold, new GZipCompressor(), new DeflateCompressor()) : new OwinServerCompressionHandler(new GZipCompressor(), new DeflateCompressor());
 
             // Index 0 makes compression the outermost message handler, so it sees the response as
             // every other handler leaves it.
